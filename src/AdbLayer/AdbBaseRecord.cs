@@ -10,7 +10,6 @@ using System.Xml.Linq;
 using System.Xml;
 using Belnelia.Adb.AdbConfigOptions;
 using BelneLia.Adb.Interfaces;
-using BelneLia.Adb.AdbConfigOptions;
 using System.Collections.Concurrent;
 using AdsDataMap;
 

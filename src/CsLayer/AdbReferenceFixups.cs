@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using BelneLia.Adb;
-using AdsDocumentMap;
 
 
 namespace BelneLia.Adb.CsLayer

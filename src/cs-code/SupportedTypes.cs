@@ -1,4 +1,3 @@
-using AdbComInterfaces;
 using BelneLia.Adb.Interfaces;
 
 

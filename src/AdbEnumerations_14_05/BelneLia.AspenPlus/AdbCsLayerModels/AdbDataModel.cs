@@ -1,8 +1,6 @@
 using System;
 using BelneLia.Adb.Interfaces;
-using AdbDataMapExtras;
 using AdsDataMap;
-using BelneLia.Adb.StandardRecords;
 
 namespace BelneLia.Adb.CsLayer
 {

@@ -5,13 +5,11 @@ using System.Xml;
 using BelneLia.Adb.Interfaces;
 using System.Globalization;
 using AdsDataMap;
-using BelneLia.Adb.StandardRecords;
 
 namespace BelneLia.Adb.CsLayer
 {
     using Adb.Interfaces;
 
-    using AdbDataMapExtras;
 
     using System;
     using System.IO;
@@ -20,7 +18,6 @@ namespace BelneLia.Adb.CsLayer
     using System.Xml;
     using System.Globalization;
     using AdsDataMap;
-    using BelneLia.Adb.StandardRecords;
 
     public class AdbValueDescriptor : IAdbBaseObject, IAdbRecord, IAdsDataStorer
     {

@@ -1,4 +1,3 @@
-using AdbDataMapExtras;
 using AdsDataMap;
 using BelneLia.Adb.Interfaces;
 using System;

@@ -1,0 +1,278 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Xml;
+using AdsDataMap;
+using BelneLia.Adb.Interfaces;
+
+namespace BelneLia.Adb.CsLayer
+{
+    /// <summary>
+    /// The records of a database by their guids; a removed record's guid is kept in
+    /// DeletedRecords with the change number of its removal
+    /// </summary>
+    public class AdbRecordMap : Dictionary<Guid, AdbRecordRef>
+    {
+        private AdbTop _top;
+
+        public AdbRecordMap(AdbTop top)
+        {
+            _top = top;
+            DeletedRecords = new List<KeyValuePair<long, Guid>>();
+        }
+
+        public List<KeyValuePair<long, Guid>> DeletedRecords { get; private set; }
+
+        /// <summary>
+        /// Removes a record; a change number of -1 takes the database's next one
+        /// </summary>
+        public void Remove(Guid guid, long changeNumber)
+        {
+            AdbRecordRef recRef;
+            if (TryGetValue(guid, out recRef))
+            {
+                Remove(guid);
+                if (recRef.Record.ClassInfo != null)
+                {
+                    recRef.Record.ClassInfo.classRecordMap.Remove(guid);
+                }
+                DeletedRecords.Add(new KeyValuePair<long, Guid>(changeNumber == -1 ? _top.NextChangeNumber++ : changeNumber, guid));
+            }
+        }
+    }
+
+    /// <summary>
+    /// A database: its records, the top record among them, and what watches them
+    /// </summary>
+    public class AdbTop : IAdbTop
+    {
+        public class typeTable
+        {
+            public Type type;
+            public AdbClassInfo classInfo;
+        }
+
+        public static Guid AdbUnknownGuid = Guid.Empty;
+
+        private static Dictionary<Guid, Type> _recordTypes;
+        private static IAdbDataModel _dataModel = new AdbDataModel();
+
+        private string _connectionString;
+        private List<AdbNotifyBucket> _buckets = new List<AdbNotifyBucket>();
+
+        public AdbBaseRecord _topRecord;
+
+        protected AdbTop(string connectionString)
+        {
+            _connectionString = connectionString;
+            RecordMap = new AdbRecordMap(this);
+            ClassTypes = new Dictionary<Guid, typeTable>();
+            UnknownFieldGuids = new HashSet<Guid>();
+            Fixups = new AdbReferenceFixups(this);
+        }
+
+        /// <summary>
+        /// Opens the database of the connection string (a file path), or creates a new one
+        /// </summary>
+        public static IAdbTop OpenCreate(string connectionString, bool create, bool mustExist)
+        {
+            AdbTop top = new AdbTop(connectionString);
+            if (!create)
+            {
+                throw new NotImplementedException("Opening a database file");
+            }
+            top._topRecord = (AdbBaseRecord)AdbExtensions.Create(DataModelAssembly.GetType(_dataModel.topRecordClass, true), top, null, null);
+            return top;
+        }
+
+        /// <summary>
+        /// Output mode of the values being written: 0 for input
+        /// </summary>
+        public int IsReadingOutput { get; set; }
+        public long NextChangeNumber { get; set; }
+        public bool NotifiesHeld { get; set; }
+        public AdbRecordMap RecordMap { get; private set; }
+
+        /// <summary>
+        /// The class table of each record class, by class guid
+        /// </summary>
+        public Dictionary<Guid, typeTable> ClassTypes { get; private set; }
+
+        /// <summary>
+        /// Guids of fields read from a file that their record's class does not have
+        /// </summary>
+        public HashSet<Guid> UnknownFieldGuids { get; private set; }
+        public AdbReferenceFixups Fixups { get; set; }
+        public DataMapper DataMapper { get; set; }
+        public Dictionary<Guid, ConvertersBetweenObjects> ConverterDictionary { get; set; }
+
+        private static Assembly DataModelAssembly
+        {
+            get { return Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(typeof(AdbTop).Assembly.Location), _dataModel.topRecordDll)); }
+        }
+
+        public IAdbRecord TopRecord()
+        {
+            return _topRecord;
+        }
+
+        public IAdbRecord CreateRecord(string classGuid)
+        {
+            IAdbRecord ret = null;
+            Type type = GetTypeForGuid(classGuid);
+            if (type != null)
+            {
+                ret = (IAdbRecord)AdbExtensions.Create(type, this, null, null);
+            }
+            return ret;
+        }
+
+        public AdbBaseRecord CreateRecord(Guid classGuid, Guid recordGuid)
+        {
+            return (AdbBaseRecord)AdbExtensions.Create(GetTypeForGuid(classGuid.ToString()), this, null, recordGuid);
+        }
+
+        public IAdbRecord FindRecord(string recordGuid)
+        {
+            IAdbRecord ret = null;
+            Guid guid;
+            AdbRecordRef recRef;
+            if (Guid.TryParse(recordGuid, out guid) && RecordMap.TryGetValue(guid, out recRef) && !recRef.Record.Dead)
+            {
+                ret = recRef.Record;
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// The record class of that guid in this library or the data model, null if there is none
+        /// </summary>
+        public Type GetTypeForGuid(string classGuid)
+        {
+            if (_recordTypes == null)
+            {
+                Dictionary<Guid, Type> recordTypes = new Dictionary<Guid, Type>();
+                foreach (Assembly assembly in new Assembly[] { typeof(AdbTop).Assembly, DataModelAssembly })
+                {
+                    foreach (Type type in assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(AdbBaseRecord))))
+                    {
+                        GuidAttribute attr = type.GetCustomAttribute<GuidAttribute>(false);
+                        if (attr != null)
+                        {
+                            recordTypes[Guid.Parse(attr.Value)] = type;
+                        }
+                    }
+                }
+                _recordTypes = recordTypes;
+            }
+            Type ret = null;
+            Guid guid;
+            if (Guid.TryParse(classGuid, out guid))
+            {
+                _recordTypes.TryGetValue(guid, out ret);
+            }
+            return ret;
+        }
+
+        public AdbClassInfo RecordsClassTable(AdbBaseRecord record)
+        {
+            typeTable table;
+            if (!ClassTypes.TryGetValue(record.ClassGuid, out table))
+            {
+                table = new typeTable { type = record.GetType(), classInfo = AdbBaseRecord.CreateFieldCache(record.GetType(), record.ClassGuid) };
+                ClassTypes[record.ClassGuid] = table;
+            }
+            return table.classInfo;
+        }
+
+        /// <summary>
+        /// The text without the characters that XML cannot hold
+        /// </summary>
+        public static string CleanForXML(string value)
+        {
+            StringBuilder ret = new StringBuilder(value.Length);
+            for (int i = 0; i < value.Length; i++)
+            {
+                if (XmlConvert.IsXmlChar(value[i]))
+                {
+                    ret.Append(value[i]);
+                }
+                else if (i + 1 < value.Length && XmlConvert.IsXmlSurrogatePair(value[i + 1], value[i]))
+                {
+                    ret.Append(value, i, 2);
+                    i++;
+                }
+            }
+            return ret.ToString();
+        }
+
+        public double ConvertValueToSI(int unitRow, double value, int unitColumn)
+        {
+            throw new NotImplementedException("Unit conversion");
+        }
+
+        public void PurgeCacheIncremental(SyncStatus status, string name, ExpandableMemoryMappedFile data, ExpandableMemoryMappedFile guids)
+        {
+            throw new NotImplementedException("Synchronization");
+        }
+
+        public void Reconnect(StatusSection section, ExpandableMemoryMappedFile data, ExpandableMemoryMappedFile guids)
+        {
+            throw new NotImplementedException("Synchronization");
+        }
+
+        public int Compact()
+        {
+            throw new NotImplementedException("Compaction");
+        }
+
+        public void NotifyOnValueChange(IAdbRecord record, string field, object value, object oldValue)
+        {
+            _buckets.ForEach(b => b.OnValueChange(record, field, value, oldValue));
+        }
+
+        public void NotifyOnArrayAppend(IAdbRecord record, string field, object id, object value)
+        {
+            _buckets.ForEach(b => b.OnArrayAppend(record, field, id, value));
+        }
+
+        public void NotifyOnArrayInsertBefore(IAdbRecord record, string field, int? location, object id, object value)
+        {
+            _buckets.ForEach(b => b.OnArrayInsertBefore(record, field, location, id, value));
+        }
+
+        public void NotifyOnArraySetValueAt(IAdbRecord record, string field, int? location, object value)
+        {
+            _buckets.ForEach(b => b.OnArraySetValueAt(record, field, location, value));
+        }
+
+        public void NotifyOnArraySetId(IAdbRecord record, string field, int? location, object id)
+        {
+            _buckets.ForEach(b => b.OnArraySetId(record, field, location, id));
+        }
+
+        public void NotifyOnArrayRemoveAt(IAdbRecord record, string field, int? location, object id)
+        {
+            _buckets.ForEach(b => b.OnArrayRemoveAt(record, field, location, id));
+        }
+
+        public void NotifyOnRecordDelete(IAdbRecord record)
+        {
+            _buckets.ForEach(b => b.OnRecordDelete(record));
+        }
+
+        public void NotifyOnRequestData(IAdbRecord record)
+        {
+            _buckets.ForEach(b => b.OnRequestData(record));
+        }
+
+        public void NotifyOnRequestDataNoDirtyFlag(IAdbRecord record)
+        {
+            _buckets.ForEach(b => b.OnRequestDataNoDirtyFlag(record));
+        }
+    }
+}
