@@ -16,7 +16,7 @@ namespace AdbCsLayer.Tests
     /// </summary>
     internal static class TestSupport
     {
-        public const string TraceOptions = "TraceArrayGrowth:name=TestArray";
+        public const string TraceOptions = "TraceArrayGrowth:name=TestArray;TracePersistVar:guid=" + Guids.NPhase;
 
         [ModuleInitializer]
         internal static void SetTraceOptions()

@@ -81,12 +81,68 @@ namespace BelneLia.Adb.CsLayer
         public static IAdbTop OpenCreate(string connectionString, bool create, bool mustExist)
         {
             AdbTop top = new AdbTop(connectionString);
-            if (!create)
+            if (!create && (mustExist || File.Exists(connectionString)))
             {
-                throw new NotImplementedException("Opening a database file");
+                top.Read();
             }
-            top._topRecord = (AdbBaseRecord)AdbExtensions.Create(DataModelAssembly.GetType(_dataModel.topRecordClass, true), top, null, null);
+            else
+            {
+                top._topRecord = (AdbBaseRecord)AdbExtensions.Create(DataModelAssembly.GetType(_dataModel.topRecordClass, true), top, null, null);
+            }
             return top;
+        }
+
+        /// <summary>
+        /// Writes the database to the file of its connection string: the guid dictionary, then each live record
+        /// </summary>
+        public void Save()
+        {
+            AdbGuidCache guidCache = new AdbGuidCache();
+            MemoryStream records = new MemoryStream();
+            using (StreamWriter sw = new StreamWriter(records, new UTF8Encoding(false), 4096, true))
+            {
+                foreach (KeyValuePair<Guid, AdbRecordRef> pr in RecordMap.Where(r => !r.Value.Record.Dead))
+                {
+                    AdbGuidCache.RecordClassGuidInfo info = guidCache.AddRecordGuids(pr.Key, pr.Value);
+                    sw.Write("\r\n <Record guid=\"{0}\" class=\"{1}\">", info.recordIndex, info.classIndex);
+                    pr.Value.Record.Write(sw, guidCache, null);
+                    sw.Write("</Record>");
+                }
+            }
+            int topIndex = guidCache.GetIndexForGuid(_topRecord.MyGuid);
+            using (StreamWriter file = new StreamWriter(_connectionString, false, new UTF8Encoding(false)))
+            {
+                file.Write("<AdbDatabase top=\"{0}\">", topIndex);
+                guidCache.Write(file);
+                file.Flush();
+                records.WriteTo(file.BaseStream);
+                file.Write("\r\n</AdbDatabase>");
+            }
+        }
+
+        private void Read()
+        {
+            AdbGuidCache guidCache = new AdbGuidCache { Fixups = Fixups };
+            using (XmlReader reader = XmlReader.Create(_connectionString))
+            {
+                reader.MoveToContent();
+                int topIndex = int.Parse(reader["top"]);
+                while (reader.Read())
+                {
+                    if (reader.NodeType == XmlNodeType.Element && reader.Name.Equals("GuidDictionary"))
+                    {
+                        guidCache.Read(reader);
+                    }
+                    else if (reader.NodeType == XmlNodeType.Element && reader.Name.Equals("Record"))
+                    {
+                        Guid recordGuid = guidCache.GetGuidForIndex(int.Parse(reader["guid"]));
+                        AdbBaseRecord record = CreateRecord(guidCache.GetGuidForIndex(int.Parse(reader["class"])), recordGuid);
+                        record.Read(reader, guidCache);
+                    }
+                }
+                Fixups.DoFixups(false);
+                _topRecord = RecordMap[guidCache.GetGuidForIndex(topIndex)].Record;
+            }
         }
 
         /// <summary>

@@ -28,6 +28,11 @@ namespace BelneLia.Adb.Interfaces
     {
         IAdbRecord TopRecord();
         IAdbRecord CreateRecord(string classGuid);
+
+        /// <summary>
+        /// Writes the database to the file of its connection string
+        /// </summary>
+        void Save();
     }
 
     /// <summary>
