@@ -63,6 +63,7 @@ namespace BelneLia.Adb.CsLayer
 
         private string _connectionString;
         private List<AdbNotifyBucket> _buckets = new List<AdbNotifyBucket>();
+        private bool _notifiesHeld;
 
         public AdbBaseRecord _topRecord;
 
@@ -150,7 +151,32 @@ namespace BelneLia.Adb.CsLayer
         /// </summary>
         public int IsReadingOutput { get; set; }
         public long NextChangeNumber { get; set; }
-        public bool NotifiesHeld { get; set; }
+
+        /// <summary>
+        /// While true, notifications queue in their buckets; setting it false sends what is pending
+        /// </summary>
+        public bool NotifiesHeld
+        {
+            get { return _notifiesHeld; }
+            set
+            {
+                _notifiesHeld = value;
+                if (!value)
+                {
+                    _buckets.ForEach(b => b.SendPending());
+                }
+            }
+        }
+
+        /// <summary>
+        /// Registers a target; its bucket's AddNotify picks the records it watches, Dispose removes it
+        /// </summary>
+        public AdbNotifyBucket AddNotifyTarget(AdbNotifyTarget target)
+        {
+            AdbNotifyBucket bucket = new AdbNotifyBucket(this, target);
+            _buckets.Add(bucket);
+            return bucket;
+        }
         public AdbRecordMap RecordMap { get; private set; }
 
         /// <summary>

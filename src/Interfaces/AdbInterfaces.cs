@@ -33,6 +33,9 @@ namespace BelneLia.Adb.Interfaces
         /// Writes the database to the file of its connection string
         /// </summary>
         void Save();
+
+        bool NotifiesHeld { get; set; }
+        AdbNotifyBucket AddNotifyTarget(AdbNotifyTarget target);
     }
 
     /// <summary>
