@@ -11,6 +11,12 @@ namespace BelneLia.Adb.DataModel
     [Guid("fb058446-e81c-4e84-a1c6-57d0a3202bbe")]
     public class AdbDataModelTopRecord : AdbBase
     {
+        [AdbFieldIdent("149049BB-DB00-453C-9F0A-CE5F829DFA6A")]
+        public AdbFlowsheet Flowsheet;
+
+        [AdbFieldIdent("33e94165-5c8b-440a-ba1c-a454c994b8ae")]
+        public AdbBaseArray<String, AdbUtility> Utilities;
+
         public AdbDataModelTopRecord(AdbTop top, Guid? existingGuid)
             : base(top, existingGuid)
         {

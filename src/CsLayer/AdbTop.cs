@@ -74,6 +74,8 @@ namespace BelneLia.Adb.CsLayer
             ClassTypes = new Dictionary<Guid, typeTable>();
             UnknownFieldGuids = new HashSet<Guid>();
             Fixups = new AdbReferenceFixups(this);
+            DataMapper = DataMapper.Shipped;
+            ConverterDictionary = new Dictionary<string, List<ConverterVariable>>();
         }
 
         /// <summary>
@@ -190,7 +192,7 @@ namespace BelneLia.Adb.CsLayer
         public HashSet<Guid> UnknownFieldGuids { get; private set; }
         public AdbReferenceFixups Fixups { get; set; }
         public DataMapper DataMapper { get; set; }
-        public Dictionary<Guid, ConvertersBetweenObjects> ConverterDictionary { get; set; }
+        public Dictionary<string, List<ConverterVariable>> ConverterDictionary { get; set; }
 
         private static Assembly DataModelAssembly
         {
@@ -307,9 +309,33 @@ namespace BelneLia.Adb.CsLayer
             throw new NotImplementedException("Synchronization");
         }
 
+        /// <summary>
+        /// Deletes the records that a Traverse from the top record does not reach; gives their count
+        /// </summary>
         public int Compact()
         {
-            throw new NotImplementedException("Compaction");
+            ResetReachable();
+            _topRecord.Traverse();
+            List<AdbBaseRecord> orphans = RecordMap.Values.Select(r => r.Record).Where(r => !r.Reachable).ToList();
+            orphans.ForEach(r => r.DeleteMe());
+            return orphans.Count;
+        }
+
+        /// <summary>
+        /// Clears the values and removes the records and array elements written while IsReadingOutput had a bit of the mask
+        /// </summary>
+        public bool DeleteAllOutput(int mask = (int)TraverseMask.TR_EVERYTHING)
+        {
+            ResetReachable();
+            return _topRecord.DeleteAllOutput(mask);
+        }
+
+        private void ResetReachable()
+        {
+            foreach (AdbRecordRef recRef in RecordMap.Values)
+            {
+                recRef.Record.Reachable = false;
+            }
         }
 
         public void NotifyOnValueChange(IAdbRecord record, string field, object value, object oldValue)
