@@ -27,7 +27,7 @@ namespace AdbCsLayer.Tests
             AdbBlock block = (AdbBlock)top.CreateRecord(BlockClass);
             Assert.Null(block.GetConverterByName("ApCxs", "NO_SUCH_OBJECT"));
             AdbDataMover mover = (AdbDataMover)block.Execute("D2894120-D2BD-4414-BCBC-28BB7824608F", new object[] { "ApCxs", "BLOCK_RADFRAC" });
-            Assert.Equal(new[] { "__RECORD_ID", @"10\RESULTS\100\", @"11\RESULTS\100\", @"12\RESULTS\100\", @"13\RESULTS\100\", @"20\PROFILE\100\\STAGE\" },
+            Assert.Equal(new[] { "__RECORD_ID", @"10\RESULTS\100\", @"11\RESULTS\100\", @"12\RESULTS\100\", @"13\RESULTS\100\", @"20\PROFILE.STAGE\100\\STAGE\" },
                 System.Xml.Linq.XElement.Parse(mover.GetVariables()).Elements("Arg").Select(a => a.Attribute("path").Value));
 
             block.ArrayAppend("8D23E72A-4D26-48FD-84B0-EB26E1FE2A6A", "1", 290.0);

@@ -16,7 +16,7 @@ namespace AdbCsLayer.Tests
     /// </summary>
     internal static class TestSupport
     {
-        public const string TraceOptions = "TraceArrayGrowth:name=TestArray;TracePersistVar:guid=" + Guids.NPhase;
+        public const string TraceOptions = "TraceArrayGrowth:name=TestArray;TracePersistVar:guid=" + Guids.NPhase + ";dsetdbg:propnum=10,dset=RESULTS,idcount=0";
 
         [ModuleInitializer]
         internal static void SetTraceOptions()

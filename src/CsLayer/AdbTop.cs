@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml;
+using System.Xml.Linq;
 using AdsDataMap;
 using BelneLia.Adb.Interfaces;
 
@@ -60,6 +61,7 @@ namespace BelneLia.Adb.CsLayer
 
         private static Dictionary<Guid, Type> _recordTypes;
         private static IAdbDataModel _dataModel = new AdbDataModel();
+        private static XElement _units;
 
         private string _connectionString;
         private List<AdbNotifyBucket> _buckets = new List<AdbNotifyBucket>();
@@ -294,9 +296,21 @@ namespace BelneLia.Adb.CsLayer
             return ret.ToString();
         }
 
+        /// <summary>
+        /// The value, given in the unit of that column of the unit row, in SI (AdbUnits.xml)
+        /// </summary>
         public double ConvertValueToSI(int unitRow, double value, int unitColumn)
         {
-            throw new NotImplementedException("Unit conversion");
+            if (_units == null)
+            {
+                using (Stream stream = typeof(AdbTop).Assembly.GetManifestResourceStream("BelneLia.Adb.CsLayer.AdbUnits.xml"))
+                {
+                    _units = XElement.Load(stream);
+                }
+            }
+            XElement unit = _units.Elements("Row").Single(r => (int)r.Attribute("number") == unitRow)
+                .Elements("Unit").Single(u => (int)u.Attribute("column") == unitColumn);
+            return value * (double)unit.Attribute("factor") + ((double?)unit.Attribute("offset") ?? 0);
         }
 
         public void PurgeCacheIncremental(SyncStatus status, string name, ExpandableMemoryMappedFile data, ExpandableMemoryMappedFile guids)

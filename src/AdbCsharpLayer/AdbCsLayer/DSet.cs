@@ -40,7 +40,7 @@ namespace BelneLia.Adb.CsLayer
                 header.path = tokens[3];
                 header.dsetName = tokens[4] + "." + tokens[5];
                 header.lsetName = tokens[6].Substring(1);
-                _firstValue = 7;
+                _firstValue = 8;
             }
             else if (tokens.Length >= 6 && tokens[5].StartsWith("@"))
             {

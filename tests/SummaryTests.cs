@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using BelneLia.Adb.CsLayer;
+using BelneLia.Adb.DataModel;
+using BelneLia.Adb.Interfaces;
+using Xunit;
+using static AdbCsLayer.Tests.TestSupport;
+
+namespace AdbCsLayer.Tests
+{
+    public class SummaryTests
+    {
+        private const string Summary =
+@"IDSET PROPS1 ( PROPERTIES ) ( 10 *2 <22> 11 *2 <20> 12 *1 13 *1 )
+IDSET STAGES ( STAGE ) ( 1 2 3 )
+IDSET PROPS2 ( PROPERTIES ) ( 20 *2 <22> )
+IDSET UPROPS ( PROPERTIES ) ( 40 *2 <19> )
+IDSET CASES ( CASE ) ( 1 2 )
+IDSET SPROPS ( PROPERTIES ) ( 30 *2 )
+LSET LRESULTS ( %PROPS1 )
+LSET LPROFILE ( %STAGES & %PROPS2 )
+LSET LUTIL ( %UPROPS )
+LSET LSENS ( %CASES & %SPROPS )
+DSET BLOCK RADFRAC B1 RESULTS @LRESULTS (
+ 77 <2> 2 <3> 12 1 )
+DSET BLOCK RADFRAC B1 PROFILE STAGE @LPROFILE ( 300 <1> 310.5 <1> * <1> )
+DSET BLOCK PUMP B2 RESULTS @LRESULTS ( 350 <1> * <1> 0 0 )
+DSET BLOCK PUMP B2 EXTRA @LUNDEFINED ( 1 )
+DSET UTILITY U1 RESULTS @LUTIL ( 2 <2> )
+DSET SENSITIVITY S1 RESULTS @LSENS ( 1.5 2.5 )
+";
+
+        private readonly AdbTop _top = NewDatabase();
+        private readonly AdbDataModelTopRecord _topRecord;
+        private readonly AdbBlock _b1, _b2;
+        private readonly AdbSensitivity _s1;
+
+        public SummaryTests()
+        {
+            _topRecord = (AdbDataModelTopRecord)_top.TopRecord();
+            AdbFlowsheet flowsheet = (AdbFlowsheet)_top.CreateRecord(DataMapTests.FlowsheetClass);
+            _topRecord.SetScalarValue(DataMapTests.FlowsheetField, flowsheet);
+            _b1 = (AdbBlock)_top.CreateRecord(DataMapTests.BlockClass);
+            _b2 = (AdbBlock)_top.CreateRecord(DataMapTests.BlockClass);
+            _s1 = (AdbSensitivity)_top.CreateRecord("67739DA2-5166-46CC-85F9-3D5B34ED483B");
+            flowsheet.ArrayAppend(DataMapTests.BlocksField, "B1", _b1);
+            flowsheet.ArrayAppend(DataMapTests.BlocksField, "B2", _b2);
+            flowsheet.ArrayAppend("F8BBCA20-6528-437E-88B4-A862A5462D30", "S1", _s1);
+        }
+
+        private static void Read(Action read, string log = null)
+        {
+            WithOptions("debug:file=" + (log ?? TempFile(".log")), read);
+        }
+
+        [Fact]
+        public void ReadSumPutsTheValuesIntoTheRecordsInSIAsOutput()
+        {
+            Read(() => new AdbSummaryFileReader(_top, null).ReadSum(null, Summary));
+
+            Assert.Equal("B1", _b1.Name);
+            Assert.Equal(350.15, _b1.Temperature.Value, 9);
+            Assert.Equal(202650, _b1.Pressure);
+            Assert.Equal(12, _b1.NumberOfStages);
+            Assert.Equal(true, _b1.Converged);
+            Assert.Equal(2, _b1.IsOutput(new Guid(DataMapTests.BlockTemperature)));
+            Assert.Equal(2, _b1.StageTemperatures.Length);
+            Assert.Equal(310.5, _b1.StageTemperatures.ValueAt("2"));
+
+            Assert.Equal(350.0, _b2.Temperature);
+            Assert.Null(_b2.Pressure);
+            Assert.Equal(false, _b2.Converged);
+
+            AdbUtility utility = (AdbUtility)_topRecord.Reference(new object[] { DataMapTests.UtilitiesField, "U1" });
+            Assert.Equal("U1", utility.Name);
+            Assert.Equal(2000.0, utility.Duty);
+            Assert.Equal(2, utility.CreatedForOutput);
+            Assert.Equal(2.5, _s1.Results.ValueAt("2"));
+            Assert.Equal(0, _top.IsReadingOutput);
+        }
+
+        [Fact]
+        public void ReadSumReadsTheFileGivenToTheReaderAndLogsDsetdbgMatches()
+        {
+            string path = TempFile(".sum"), log = TempFile(".log");
+            File.WriteAllText(path, Summary);
+            Read(() => new AdbSummaryFileReader(_top, path).ReadSum(null, null), log);
+            Assert.Equal(12, _b1.NumberOfStages);
+            Assert.Contains("PropMatch 10 Dset B1 RESULTS Ids 0", File.ReadAllText(log));
+        }
+
+        [Fact]
+        public void DatabaseWithoutDataMapReadsNothing()
+        {
+            _top.DataMapper = null;
+            Read(() => new AdbSummaryFileReader(_top, null).ReadSum(null, Summary));
+            Assert.Null(_b1.Temperature);
+            Assert.Null(_topRecord.Utilities);
+        }
+    }
+}
