@@ -17,7 +17,26 @@ namespace BelneLia.Adb.DataModel
         [AdbFieldIdent("33e94165-5c8b-440a-ba1c-a454c994b8ae")]
         public AdbBaseArray<String, AdbUtility> Utilities;
 
+        [AdbFieldIdent("6139AB55-36B8-4F11-B965-BE9AF1398548")]
+        public AdbComponents Components;
+
         public AdbDataModelTopRecord(AdbTop top, Guid? existingGuid)
+            : base(top, existingGuid)
+        {
+        }
+    }
+
+    /// <summary>
+    /// The components of the simulation
+    /// </summary>
+    [ComVisible(true)]
+    [Guid("E44746EA-FB18-47FA-8D47-975D3ABFBE06")]
+    public class AdbComponents : AdbBase
+    {
+        [AdbFieldIdent("C833291D-678B-43FB-BEE6-DDA52261EFCC")]
+        public AdbBaseArray<String, String> Names;
+
+        public AdbComponents(AdbTop top, Guid? existingGuid)
             : base(top, existingGuid)
         {
         }

@@ -171,8 +171,8 @@ namespace AdbCsLayer.Tests
             Assert.Single(lines);
             Assert.Contains("Appending with id Length 1", lines[0]);
 
-            stream.ArrayAppend(Guids.TestArray, "b", 2);
-            stream.ArrayAppend(Guids.TestStringArray, "b", "x");
+            WithOptions("", () => stream.ArrayAppend(Guids.TestArray, "b", 2));
+            WithOptions("debug:file=" + log, () => stream.ArrayAppend(Guids.TestStringArray, "b", "x"));
             Assert.Single(File.ReadAllLines(log));
         }
     }

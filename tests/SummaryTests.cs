@@ -48,15 +48,10 @@ DSET SENSITIVITY S1 RESULTS @LSENS ( 1.5 2.5 )
             flowsheet.ArrayAppend("F8BBCA20-6528-437E-88B4-A862A5462D30", "S1", _s1);
         }
 
-        private static void Read(Action read, string log = null)
-        {
-            WithOptions("debug:file=" + (log ?? TempFile(".log")), read);
-        }
-
         [Fact]
         public void ReadSumPutsTheValuesIntoTheRecordsInSIAsOutput()
         {
-            Read(() => new AdbSummaryFileReader(_top, null).ReadSum(null, Summary));
+            new AdbSummaryFileReader(_top, null).ReadSum(null, Summary);
 
             Assert.Equal("B1", _b1.Name);
             Assert.Equal(350.15, _b1.Temperature.Value, 9);
@@ -84,7 +79,7 @@ DSET SENSITIVITY S1 RESULTS @LSENS ( 1.5 2.5 )
         {
             string path = TempFile(".sum"), log = TempFile(".log");
             File.WriteAllText(path, Summary);
-            Read(() => new AdbSummaryFileReader(_top, path).ReadSum(null, null), log);
+            WithOptions("debug:file=" + log, () => new AdbSummaryFileReader(_top, path).ReadSum(null, null));
             Assert.Equal(12, _b1.NumberOfStages);
             Assert.Contains("PropMatch 10 Dset B1 RESULTS Ids 0", File.ReadAllText(log));
         }
@@ -93,7 +88,7 @@ DSET SENSITIVITY S1 RESULTS @LSENS ( 1.5 2.5 )
         public void DatabaseWithoutDataMapReadsNothing()
         {
             _top.DataMapper = null;
-            Read(() => new AdbSummaryFileReader(_top, null).ReadSum(null, Summary));
+            new AdbSummaryFileReader(_top, null).ReadSum(null, Summary);
             Assert.Null(_b1.Temperature);
             Assert.Null(_topRecord.Utilities);
         }

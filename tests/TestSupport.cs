@@ -11,17 +11,19 @@ using Xunit;
 namespace AdbCsLayer.Tests
 {
     /// <summary>
-    /// Options are read once per process by the traces, so the traces are set before any test runs;
-    /// each test adds what else it needs and puts these back
+    /// The traces (and the synchronizer's and dsetdbg's test of the debug option) are worked out once per process,
+    /// so they are set, with the debug log on, before any test runs; WithOptions sets the traces and its options
+    /// for one action, then puts these back
     /// </summary>
     internal static class TestSupport
     {
         public const string TraceOptions = "TraceArrayGrowth:name=TestArray;TracePersistVar:guid=" + Guids.NPhase + ";dsetdbg:propnum=10,dset=RESULTS,idcount=0";
+        private static readonly string DefaultOptions = TraceOptions + ";debug:sync,file=" + TempFile(".log");
 
         [ModuleInitializer]
         internal static void SetTraceOptions()
         {
-            Environment.SetEnvironmentVariable(AdbOptions.VariableName, TraceOptions);
+            Environment.SetEnvironmentVariable(AdbOptions.VariableName, DefaultOptions);
         }
 
         public static void WithOptions(string options, Action action)
@@ -33,7 +35,7 @@ namespace AdbCsLayer.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable(AdbOptions.VariableName, TraceOptions);
+                Environment.SetEnvironmentVariable(AdbOptions.VariableName, DefaultOptions);
             }
         }
 

@@ -7,7 +7,9 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
+using System.IO.MemoryMappedFiles;
 using AdsDataMap;
+using Belnelia.Adb.AdbConfigOptions;
 using BelneLia.Adb.Interfaces;
 
 namespace BelneLia.Adb.CsLayer
@@ -103,17 +105,7 @@ namespace BelneLia.Adb.CsLayer
         public void Save()
         {
             AdbGuidCache guidCache = new AdbGuidCache();
-            MemoryStream records = new MemoryStream();
-            using (StreamWriter sw = new StreamWriter(records, new UTF8Encoding(false), 4096, true))
-            {
-                foreach (KeyValuePair<Guid, AdbRecordRef> pr in RecordMap.Where(r => !r.Value.Record.Dead))
-                {
-                    AdbGuidCache.RecordClassGuidInfo info = guidCache.AddRecordGuids(pr.Key, pr.Value);
-                    sw.Write("\r\n <Record guid=\"{0}\" class=\"{1}\">", info.recordIndex, info.classIndex);
-                    pr.Value.Record.Write(sw, guidCache, null);
-                    sw.Write("</Record>");
-                }
-            }
+            MemoryStream records = WriteRecords(guidCache, RecordMap.Values, null);
             int topIndex = guidCache.GetIndexForGuid(_topRecord.MyGuid);
             using (StreamWriter file = new StreamWriter(_connectionString, false, new UTF8Encoding(false)))
             {
@@ -123,6 +115,30 @@ namespace BelneLia.Adb.CsLayer
                 records.WriteTo(file.BaseStream);
                 file.Write("\r\n</AdbDatabase>");
             }
+        }
+
+        /// <summary>
+        /// A Record element for each live record, as Write and Read of AdbBaseRecord make its content, then a Deleted
+        /// element for each deleted record given
+        /// </summary>
+        private static MemoryStream WriteRecords(AdbGuidCache guidCache, IEnumerable<AdbRecordRef> records, IEnumerable<KeyValuePair<long, Guid>> deleted)
+        {
+            MemoryStream ret = new MemoryStream();
+            using (StreamWriter sw = new StreamWriter(ret, new UTF8Encoding(false), 4096, true))
+            {
+                foreach (AdbRecordRef recRef in records.Where(r => !r.Record.Dead))
+                {
+                    AdbGuidCache.RecordClassGuidInfo info = guidCache.AddRecordGuids(recRef.Record.MyGuid, recRef);
+                    sw.Write("\r\n <Record guid=\"{0}\" class=\"{1}\" change=\"{2}\">", info.recordIndex, info.classIndex, recRef.Record.LastChangeNumber);
+                    recRef.Record.Write(sw, guidCache, null);
+                    sw.Write("</Record>");
+                }
+                foreach (KeyValuePair<long, Guid> pr in deleted ?? Enumerable.Empty<KeyValuePair<long, Guid>>())
+                {
+                    sw.Write("\r\n <Deleted guid=\"{0}\" change=\"{1}\"/>", guidCache.GetIndexForGuid(pr.Value), pr.Key);
+                }
+            }
+            return ret;
         }
 
         private void Read()
@@ -313,14 +329,125 @@ namespace BelneLia.Adb.CsLayer
             return value * (double)unit.Attribute("factor") + ((double?)unit.Attribute("offset") ?? 0);
         }
 
+        /// <summary>
+        /// Writes the records changed and deleted since the status's change number to the shared maps as a new
+        /// section with its own guid dictionary, and moves the status on
+        /// </summary>
         public void PurgeCacheIncremental(SyncStatus status, string name, ExpandableMemoryMappedFile data, ExpandableMemoryMappedFile guids)
         {
-            throw new NotImplementedException("Synchronization");
+            long since = status.NextChangeNumber;
+            AdbGuidCache guidCache = new AdbGuidCache();
+            MemoryStream records = new MemoryStream();
+            records.Write(Encoding.UTF8.GetBytes("<Section>"));
+            WriteRecords(guidCache, RecordMap.Values.Where(r => r.Record.LastChangeNumber >= since).ToList(),
+                RecordMap.DeletedRecords.Where(d => d.Key >= since)).WriteTo(records);
+            records.Write(Encoding.UTF8.GetBytes("</Section>"));
+            MemoryStream dictionary = new MemoryStream();
+            using (StreamWriter sw = new StreamWriter(dictionary, new UTF8Encoding(false), 4096, true))
+            {
+                guidCache.Write(sw);
+            }
+            StatusSection section = new StatusSection
+            {
+                FirstChangeNumber = since,
+                LastChangeNumber = NextChangeNumber - 1,
+                DataFileOffset = status.NextOpenDataLocation,
+                DataFileLength = records.Length,
+                GuidFileOffset = status.NextOpenGuidLocation,
+                GuidFileLength = dictionary.Length
+            };
+            WriteShare(data, section.DataFileOffset, records);
+            WriteShare(guids, section.GuidFileOffset, dictionary);
+            section.NewDataFileExpandCount = data.ExpandCount;
+            section.NewGuidFileExpandCount = guids.ExpandCount;
+            if (AdbSynchronizer.ShouldWriteSyncStuff)
+            {
+                DebugLog.WriteDebug("    Writing " + records.Length + " bytes to " + name + " at " + section.DataFileOffset);
+            }
+            status.Sections.Add(section);
+            status.NumberOfSections = status.Sections.Count;
+            status.NextOpenDataLocation += records.Length;
+            status.NextOpenGuidLocation += dictionary.Length;
+            status.NextChangeNumber = NextChangeNumber;
         }
 
+        /// <summary>
+        /// Writes the content at the offset, expanding the map, with what it held before, until it fits
+        /// </summary>
+        private static void WriteShare(ExpandableMemoryMappedFile share, long offset, MemoryStream content)
+        {
+            byte[] before = null;
+            while (true)
+            {
+                using (MemoryMappedViewStream view = share.CreateViewStream())
+                {
+                    if (offset + content.Length <= view.Length)
+                    {
+                        if (before != null)
+                        {
+                            view.Write(before);
+                        }
+                        view.Seek(offset, SeekOrigin.Begin);
+                        content.WriteTo(view);
+                        break;
+                    }
+                    if (before == null)
+                    {
+                        before = new byte[offset];
+                        view.ReadExactly(before);
+                    }
+                }
+                share.Expand();
+            }
+        }
+
+        private static string ReadShare(ExpandableMemoryMappedFile share, long offset, long length)
+        {
+            byte[] content = new byte[length];
+            using (MemoryMappedViewStream view = share.CreateViewStream())
+            {
+                view.Seek(offset, SeekOrigin.Begin);
+                view.ReadExactly(content);
+            }
+            return Encoding.UTF8.GetString(content);
+        }
+
+        /// <summary>
+        /// Reads one section of the shared maps: new records are made, changed ones read, deleted ones removed
+        /// </summary>
         public void Reconnect(StatusSection section, ExpandableMemoryMappedFile data, ExpandableMemoryMappedFile guids)
         {
-            throw new NotImplementedException("Synchronization");
+            Fixups = new AdbReferenceFixups(this);
+            AdbGuidCache guidCache = new AdbGuidCache { Fixups = Fixups };
+            using (XmlReader reader = XmlReader.Create(new StringReader(ReadShare(guids, section.GuidFileOffset, section.GuidFileLength))))
+            {
+                reader.MoveToContent();
+                guidCache.Read(reader);
+            }
+            using (XmlReader reader = XmlReader.Create(new StringReader(ReadShare(data, section.DataFileOffset, section.DataFileLength))))
+            {
+                while (reader.Read())
+                {
+                    if (reader.NodeType == XmlNodeType.Element && (reader.Name.Equals("Record") || reader.Name.Equals("Deleted")))
+                    {
+                        Guid recordGuid = guidCache.GetGuidForIndex(int.Parse(reader["guid"]));
+                        long change = long.Parse(reader["change"]);
+                        AdbRecordRef recRef;
+                        RecordMap.TryGetValue(recordGuid, out recRef);
+                        if (reader.Name.Equals("Deleted"))
+                        {
+                            recRef?.Record.DeleteMe(change);
+                        }
+                        else
+                        {
+                            AdbBaseRecord record = recRef != null ? recRef.Record : CreateRecord(guidCache.GetGuidForIndex(int.Parse(reader["class"])), recordGuid);
+                            record.Read(reader, guidCache, change);
+                        }
+                    }
+                }
+            }
+            Fixups.DoFixups(false);
+            NextChangeNumber = Math.Max(NextChangeNumber, section.LastChangeNumber + 1);
         }
 
         /// <summary>

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.IO.MemoryMappedFiles;
 using Belnelia.Adb.AdbConfigOptions;
 
@@ -14,7 +16,13 @@ namespace BelneLia.Adb.CsLayer
 		{
 			_size = initialSize;
 			_name = shareName;
-			_file = MemoryMappedFile.CreateOrOpen(_name, _size);
+			_file = CreateOrOpen(_name, _size);
+		}
+		// named maps exist only on Windows; elsewhere the name is a file in the temp folder that the processes share
+		static MemoryMappedFile CreateOrOpen(string name, long size)
+		{
+			return OperatingSystem.IsWindows() ? MemoryMappedFile.CreateOrOpen(name, size)
+				: MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), name), FileMode.OpenOrCreate, null, size);
 		}
 		public MemoryMappedFile File { get { return _file; } }
 		public MemoryMappedViewStream CreateViewStream()
@@ -29,7 +37,7 @@ namespace BelneLia.Adb.CsLayer
 			string name = _name + _numExpansions.ToString();
 			if (AdbSynchronizer.ShouldWriteSyncStuff)
 				DebugLog.WriteDebug("    Expanding file: " + name + " to " + _size.ToString() + " bytes");
-			_file = MemoryMappedFile.CreateOrOpen(name, _size);
+			_file = CreateOrOpen(name, _size);
 		}
 		public void WasExpanded(long expandCount)
 		{
@@ -42,7 +50,7 @@ namespace BelneLia.Adb.CsLayer
 				}
 				_file.Dispose();
 				string name = _name + _numExpansions.ToString();
-				_file = MemoryMappedFile.OpenExisting(name);
+				_file = OperatingSystem.IsWindows() ? MemoryMappedFile.OpenExisting(name) : CreateOrOpen(name, _size);
 			}
 		}
 	}
