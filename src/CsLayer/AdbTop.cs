@@ -238,6 +238,13 @@ namespace BelneLia.Adb.CsLayer
             return (AdbBaseRecord)AdbExtensions.Create(GetTypeForGuid(classGuid.ToString()), this, null, recordGuid);
         }
 
+        public IEnumerable<IAdbRecord> RecordsOfClass(string classGuid)
+        {
+            typeTable table;
+            ClassTypes.TryGetValue(Guid.Parse(classGuid), out table);
+            return table == null ? Enumerable.Empty<IAdbRecord>() : table.classInfo.classRecordMap.Values.Select(r => r.Record).ToList();
+        }
+
         public IAdbRecord FindRecord(string recordGuid)
         {
             IAdbRecord ret = null;

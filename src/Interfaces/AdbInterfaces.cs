@@ -34,6 +34,11 @@ namespace BelneLia.Adb.Interfaces
         /// </summary>
         void Save();
 
+        /// <summary>
+        /// The records of the class of that guid
+        /// </summary>
+        IEnumerable<IAdbRecord> RecordsOfClass(string classGuid);
+
         bool NotifiesHeld { get; set; }
         AdbNotifyBucket AddNotifyTarget(AdbNotifyTarget target);
     }
