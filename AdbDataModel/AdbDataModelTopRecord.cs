@@ -20,6 +20,9 @@ namespace BelneLia.Adb.DataModel
         [AdbFieldIdent("6139AB55-36B8-4F11-B965-BE9AF1398548")]
         public AdbComponents Components;
 
+        [AdbFieldIdent("0B6F4A61-7C2E-4E8D-9B3A-5D1C2E7F8A90")]
+        public AdbCase Case;
+
         public AdbDataModelTopRecord(AdbTop top, Guid? existingGuid)
             : base(top, existingGuid)
         {
@@ -40,5 +43,20 @@ namespace BelneLia.Adb.DataModel
             : base(top, existingGuid)
         {
         }
+    }
+
+    /// <summary>
+    /// The case as an SQL case store knows it
+    /// </summary>
+    [ComVisible(true)]
+    [Guid("cb4da740-f76b-47f8-bfc5-824bffbc77dc")]
+    public class AdbCase : AdbBase
+    {
+        public AdbCase(AdbTop top, Guid? existingGuid)
+            : base(top, existingGuid)
+        {
+        }
+
+        public string DBGuid { get; set; }
     }
 }

@@ -245,6 +245,15 @@ namespace BelneLia.Adb.CsLayer
             return table == null ? Enumerable.Empty<IAdbRecord>() : table.classInfo.classRecordMap.Values.Select(r => r.Record).ToList();
         }
 
+        /// <summary>
+        /// The records of each class that has records, by class guid
+        /// </summary>
+        public Dictionary<Guid, List<AdbBaseRecord>> RecordsByClass()
+        {
+            return ClassTypes.Where(t => t.Value.classInfo.classRecordMap.Count > 0)
+                .ToDictionary(t => t.Key, t => t.Value.classInfo.classRecordMap.Values.Select(r => r.Record).ToList());
+        }
+
         public IAdbRecord FindRecord(string recordGuid)
         {
             IAdbRecord ret = null;

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
+using System.Reflection;
 
 namespace BelneLia.Adb.CsLayer
 {
@@ -80,38 +81,159 @@ namespace BelneLia.Adb.CsLayer
         public override long GetChars(int ordinal, long dataOffset, char[] buffer, int bufferOffset, int length) { throw new NotSupportedException(); }
     }
 
+    /// <summary>
+    /// The rows of AdbRecords: Id, Guid, ClassGuid, CaseId, LastChangeNumber; a record without an id gets the next one after recordId
+    /// </summary>
     public class AdbInstanceDataReader : AdbRowDataReader
     {
         public AdbInstanceDataReader(Dictionary<Guid, List<AdbBaseRecord>> adbRecordsForTypeMap, AdbDataSet.SimCaseInfo caseInfo,
             Dictionary<Guid, int> recordGuidToId, int recordId)
+            : base("Id", "Guid", "ClassGuid", "CaseId", "LastChangeNumber")
         {
-            throw new NotImplementedException("SQL case store");
+            foreach (KeyValuePair<Guid, List<AdbBaseRecord>> pr in adbRecordsForTypeMap)
+            {
+                foreach (AdbBaseRecord record in pr.Value)
+                {
+                    int id;
+                    if (!recordGuidToId.TryGetValue(record.MyGuid, out id))
+                    {
+                        id = ++recordId;
+                        recordGuidToId[record.MyGuid] = id;
+                    }
+                    _rows.Add(new object[] { id, record.MyGuid.ToString(), pr.Key.ToString(), caseInfo.caseId, record.LastChangeNumber });
+                }
+            }
         }
     }
 
+    /// <summary>
+    /// The rows of ScalarFields: RecordId, CaseId, FieldGuid, IntegerValue, DoubleValue, StringValue, for each stored scalar
+    /// with a value; a reference as the id of its record, a bool as 1 or 0
+    /// </summary>
     public class AdbFieldValueReader : AdbRowDataReader
     {
         public AdbFieldValueReader(AdbTop adbTop, Dictionary<Guid, List<AdbBaseRecord>> adbRecordsForTypeMap, Dictionary<Guid, AdbTop.typeTable> classTypes,
             AdbDataSet.SimCaseInfo caseInfo, Dictionary<Guid, int> recordGuidToId)
+            : base("RecordId", "CaseId", "FieldGuid", "IntegerValue", "DoubleValue", "StringValue")
         {
-            throw new NotImplementedException("SQL case store");
+            foreach (KeyValuePair<Guid, List<AdbBaseRecord>> pr in adbRecordsForTypeMap)
+            {
+                foreach (KeyValuePair<Guid, AdbFieldAttribute> field in classTypes[pr.Key].classInfo.fields.Where(f => IsStoredScalar(f.Value)))
+                {
+                    foreach (AdbBaseRecord record in pr.Value)
+                    {
+                        object value = field.Value.F.GetValue(record);
+                        AdbBaseRecord reference = value as AdbBaseRecord;
+                        int referenceId = 0;
+                        if (value != null && (reference == null || recordGuidToId.TryGetValue(reference.MyGuid, out referenceId)))
+                        {
+                            object[] row = new object[] { recordGuidToId[record.MyGuid], caseInfo.caseId, field.Key.ToString(), null, null, null };
+                            if (reference != null)
+                            {
+                                row[3] = referenceId;
+                            }
+                            else if (value is bool)
+                            {
+                                row[3] = (bool)value ? 1 : 0;
+                            }
+                            else if (value is int)
+                            {
+                                row[3] = value;
+                            }
+                            else if (value is double)
+                            {
+                                row[4] = value;
+                            }
+                            else
+                            {
+                                row[5] = value.ToString();
+                            }
+                            _rows.Add(row);
+                        }
+                    }
+                }
+            }
+        }
+
+        private static bool IsStoredScalar(AdbFieldAttribute field)
+        {
+            Type type = field.F.FieldType;
+            return field.Attribute.Getter == null && field.Attribute.Setter == null && type != typeof(AdbIOReal)
+                && (!type.IsGenericType || type.GetGenericTypeDefinition() == typeof(Nullable<>));
         }
     }
 
+    /// <summary>
+    /// The rows of ArrayValues: RecordId, CaseId, FieldGuid, Idx, IntegerId, StringId, IntegerValue, DoubleValue, StringValue,
+    /// for each element of each array; a record as its id
+    /// </summary>
     public class AdbArrayValueReader : AdbRowDataReader
     {
         public AdbArrayValueReader(AdbTop adbTop, Dictionary<Guid, List<AdbBaseRecord>> adbRecordsForTypeMap, Dictionary<Guid, AdbTop.typeTable> classTypes,
             AdbDataSet.SimCaseInfo caseInfo, Dictionary<Guid, int> recordGuidToId)
+            : base("RecordId", "CaseId", "FieldGuid", "Idx", "IntegerId", "StringId", "IntegerValue", "DoubleValue", "StringValue")
         {
-            throw new NotImplementedException("SQL case store");
+            foreach (KeyValuePair<Guid, List<AdbBaseRecord>> pr in adbRecordsForTypeMap)
+            {
+                foreach (KeyValuePair<Guid, AdbFieldAttribute> field in classTypes[pr.Key].classInfo.fields)
+                {
+                    Type type = field.Value.F.FieldType;
+                    if (!type.IsGenericType || type.GetGenericTypeDefinition() != typeof(AdbBaseArray<,>))
+                    {
+                        continue;
+                    }
+                    MethodInfo idAt = type.GetMethod("IDAtLocation");
+                    MethodInfo valueAt = type.GetMethod("ValueAtLocation");
+                    foreach (AdbBaseRecord record in pr.Value)
+                    {
+                        object array = field.Value.F.GetValue(record);
+                        int length = array == null ? 0 : (int)type.GetProperty("Length").GetValue(array);
+                        for (int i = 0; i < length; i++)
+                        {
+                            object[] row = new object[] { recordGuidToId[record.MyGuid], caseInfo.caseId, field.Key.ToString(), i, null, null, null, null, null };
+                            Put(row, 4, idAt.Invoke(array, new object[] { i }), recordGuidToId);
+                            Put(row, 6, valueAt.Invoke(array, new object[] { i }), recordGuidToId);
+                            _rows.Add(row);
+                        }
+                    }
+                }
+            }
+        }
+
+        private static void Put(object[] row, int integerColumn, object value, Dictionary<Guid, int> recordGuidToId)
+        {
+            AdbBaseRecord record = value as AdbBaseRecord;
+            if (record != null)
+            {
+                row[integerColumn] = recordGuidToId[record.MyGuid];
+            }
+            else if (value is int || value is bool)
+            {
+                row[integerColumn] = Convert.ToInt32(value);
+            }
+            else if (value is double && integerColumn == 6)
+            {
+                row[7] = value;
+            }
+            else if (value is string)
+            {
+                row[integerColumn + (integerColumn == 4 ? 1 : 2)] = value;
+            }
         }
     }
 
+    /// <summary>
+    /// The rows of #AdbRecordsToDelete: the Id of each deleted record that has one
+    /// </summary>
     public class DeletedRecordDataReader : AdbRowDataReader
     {
         public DeletedRecordDataReader(AdbDataSet.SimCaseInfo caseInfo, Dictionary<Guid, int> recordGuidToId, HashSet<Guid> deletedRecordGuids)
+            : base("Id")
         {
-            throw new NotImplementedException("SQL case store");
+            foreach (Guid guid in deletedRecordGuids.Where(recordGuidToId.ContainsKey))
+            {
+                _rows.Add(new object[] { recordGuidToId[guid] });
+            }
         }
     }
 }

@@ -1478,10 +1478,10 @@ namespace BelneLia.Adb.CsLayer
 
                 foreach (String tableName in list)
                 {
-                    if (!tableName.Equals("Version"))
+                    if (!tableName.Equals("Version") && !tableName.Equals("SimCase"))
                     {
-                        SqlCommand deleteCmd = new SqlCommand("DELETE FROM \"" + tableName + "\" WHERE CaseGuid=@CaseGuid", connection);
-                        deleteCmd.Parameters.AddWithValue("@CaseGuid", caseGuidStr);
+                        SqlCommand deleteCmd = new SqlCommand("DELETE FROM \"" + tableName + "\" WHERE CaseId=@CaseId", connection);
+                        deleteCmd.Parameters.AddWithValue("@CaseId", caseInfo.caseId);
                         deleteCmd.ExecuteNonQuery();
                     }
                 }
