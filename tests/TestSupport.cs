@@ -18,12 +18,15 @@ namespace AdbCsLayer.Tests
     internal static class TestSupport
     {
         public const string TraceOptions = "TraceArrayGrowth:name=TestArray;TracePersistVar:guid=" + Guids.NPhase + ";dsetdbg:propnum=10,dset=RESULTS,idcount=0";
+        private static readonly string RunPrefix = "adbtest-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "-";
         private static readonly string DefaultOptions = TraceOptions + ";debug:sync,file=" + TempFile(".log");
 
         [ModuleInitializer]
         internal static void SetTraceOptions()
         {
             Environment.SetEnvironmentVariable(AdbOptions.VariableName, DefaultOptions);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+                Array.ForEach(Directory.GetFiles(Path.GetTempPath(), RunPrefix + "*"), File.Delete);
         }
 
         public static void WithOptions(string options, Action action)
@@ -41,7 +44,7 @@ namespace AdbCsLayer.Tests
 
         public static string TempFile(string extension = ".adb")
         {
-            return Path.Combine(Path.GetTempPath(), "adbtest-" + Guid.NewGuid().ToString("N") + extension);
+            return Path.Combine(Path.GetTempPath(), RunPrefix + Guid.NewGuid().ToString("N") + extension);
         }
 
         public static AdbTop NewDatabase()
