@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.MemoryMappedFiles;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using System.IO.MemoryMappedFiles;
 using AdsDataMap;
 using Belnelia.Adb.AdbConfigOptions;
 using BelneLia.Adb.Interfaces;
@@ -197,6 +197,7 @@ namespace BelneLia.Adb.CsLayer
             _buckets.Add(bucket);
             return bucket;
         }
+
         public AdbRecordMap RecordMap { get; private set; }
 
         /// <summary>
