@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Xml.Linq;
+using AdsDataMap;
 using BelneLia.Adb.CsLayer;
 using BelneLia.Adb.DataModel;
 using BelneLia.Adb.Interfaces;
@@ -64,6 +66,7 @@ DSET SENSITIVITY S1 RESULTS @LSENS ( 1.5 2.5 )
 
             Assert.Equal(350.0, _b2.Temperature);
             Assert.Null(_b2.Pressure);
+            Assert.Null(_b2.StageTemperatures);
             Assert.Equal(false, _b2.Converged);
 
             AdbUtility utility = (AdbUtility)_topRecord.Reference(new object[] { DataMapTests.UtilitiesField, "U1" });
@@ -72,6 +75,39 @@ DSET SENSITIVITY S1 RESULTS @LSENS ( 1.5 2.5 )
             Assert.Equal(2, utility.CreatedForOutput);
             Assert.Equal(2.5, _s1.Results.ValueAt("2"));
             Assert.Equal(0, _top.IsReadingOutput);
+        }
+
+        [Fact]
+        public void ReadSumTakesAThreePartDsetNameAndStoresTheScalarsAfterAnAbsentArray()
+        {
+            _top.DataMapper = new DataMapper(XElement.Parse(
+@"<DataMap><Objects prefix='ApCxs'><Object name='BLOCK_VALVE' guid='1596C1EE-E6F1-4004-B67F-A2CB0098A5EB'>
+  <Converter toPrefix='Ads' to='" + DataMapTests.BlockClass + @"'>
+    <Variable path='20\PROFILE.STAGE.LIQ\100\\STAGE\'><Node name='StageTemperatures' guid='8D23E72A-4D26-48FD-84B0-EB26E1FE2A6A'/><Node/></Variable>
+    <Variable path='10\RESULTS\100\'><Node name='Temperature' guid='" + DataMapTests.BlockTemperature + @"'/></Variable>
+  </Converter></Object></Objects></DataMap>"));
+            AdbBlock xv9 = (AdbBlock)_top.CreateRecord(DataMapTests.BlockClass), xv8 = (AdbBlock)_top.CreateRecord(DataMapTests.BlockClass);
+            AdbFlowsheet flowsheet = _topRecord.Flowsheet;
+            flowsheet.ArrayAppend(DataMapTests.BlocksField, "XV9", xv9);
+            flowsheet.ArrayAppend(DataMapTests.BlocksField, "XV8", xv8);
+
+            new AdbSummaryFileReader(_top, null).ReadSum(null,
+@"IDSET VTRAYS ( STAGE ) ( 1 2 )
+IDSET VTP ( PROPERTIES ) ( 20 *2 <22> )
+IDSET VRP ( PROPERTIES ) ( 10 *2 <22> )
+LSET LVT ( %VTRAYS & %VTP )
+LSET LVR ( %VRP )
+DSET BLOCK VALVE XV9 RESULTS @LVR ( 40 <2> )
+DSET BLOCK VALVE XV9 PROFILE STAGE LIQ @LVT ( 50 <2> 60 <2> )
+DSET BLOCK VALVE XV8 RESULTS @LVR ( 45 <2> )
+");
+
+            Assert.Equal(313.15, xv9.Temperature.Value, 9);
+            Assert.Equal(323.15, (double)xv9.StageTemperatures.ValueAt("1"), 9);
+            Assert.Equal(333.15, (double)xv9.StageTemperatures.ValueAt("2"), 9);
+            Assert.Equal(2, xv9.StageTemperatures.Length);
+            Assert.Equal(318.15, xv8.Temperature.Value, 9);
+            Assert.Null(xv8.StageTemperatures);
         }
 
         [Fact]

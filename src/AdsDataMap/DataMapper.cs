@@ -183,7 +183,10 @@ namespace AdsDataMap
             ArgumentNonScalarData args = (ArgumentNonScalarData)data;
             for (int i = 0; i < ConverterSet.Variables.Count; i++)
             {
-                TargetRecord.StoreData(ConverterSet.Variables[i].Target, args.ValueAt(i), null);
+                if (args.ValueAt(i) != null)
+                {
+                    TargetRecord.StoreData(ConverterSet.Variables[i].Target, args.ValueAt(i), null);
+                }
             }
         }
     }

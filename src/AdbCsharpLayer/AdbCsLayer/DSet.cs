@@ -22,7 +22,7 @@ namespace BelneLia.Adb.CsLayer
         {
             DSetHeader header = null;
 
-            string[] tokens = SetAsString.Split(blankSeparator, 8, StringSplitOptions.RemoveEmptyEntries);
+            string[] tokens = SetAsString.Split(blankSeparator, 9, StringSplitOptions.RemoveEmptyEntries);
             header = new DSetHeader();
             if (tokens.Length >= 8 && tokens[7].StartsWith("@"))
             {
@@ -31,7 +31,7 @@ namespace BelneLia.Adb.CsLayer
                 header.path = tokens[3];
                 header.dsetName = tokens[4] + "." + tokens[5] + "." + tokens[6];
                 header.lsetName = tokens[7].Substring(1);
-                _firstValue = 7;
+                _firstValue = 9;
             }
             else if (tokens.Length >= 7 && tokens[6].StartsWith("@"))
             {
