@@ -32,10 +32,10 @@ namespace AdbCsLayer.Tests
             AdbDataSet.CreateDataBaseTables(_connectionString);
         }
 
-        private AdbDataSet.SimCaseInfo SaveNewCase(SqlConnection connection)
+        private AdbDataSet.SimCaseInfo SaveNewCase(SqlConnection connection, string casePath = CasePath)
         {
             AdbBaseRecord simCase = AdbDataSet.FindSimCaseRecord(_top);
-            AdbDataSet.SimCaseInfo info = AdbDataSet.CreateSimCaseInfo(connection, CasePath, simCase, _top.NextChangeNumber);
+            AdbDataSet.SimCaseInfo info = AdbDataSet.CreateSimCaseInfo(connection, casePath, simCase, _top.NextChangeNumber);
             AdbDataSet.SaveAdbDataToDB(connection, info, _top, _top.ClassTypes, _top.RecordsByClass(), _top.RecordMap.DeletedRecords, true);
             return info;
         }
@@ -84,6 +84,42 @@ namespace AdbCsLayer.Tests
             Assert.Equal(5, ((AdbTestStream)loaded.FindRecord(added.RecordGuid())).NPhase);
             Assert.Null(loaded.FindRecord(_deleted.RecordGuid()));
             Assert.Equal(2, ((AdbTestStream)loaded.FindRecord(_stream.RecordGuid())).NPhase);
+        }
+
+        [Fact]
+        public void RecordAddedAfterADeleteGetsAnIdOfItsOwn()
+        {
+            SqlConnection connection = new SqlConnection(_connectionString);
+            AdbDataSet.SimCaseInfo info = SaveNewCase(connection);
+            _deleted.Execute(Guids.DeleteRecord, null);
+            _other.SetScalarValue(Guids.StreamName, "other");
+            AdbDataSet.SaveAdbDataToDB(connection, info, _top, _top.ClassTypes, _top.RecordsByClass(), _top.RecordMap.DeletedRecords, false);
+            IAdbRecord added = _top.CreateRecord(Guids.TestStream);
+            added.SetScalarValue(Guids.NPhase, 6);
+            AdbDataSet.SaveAdbDataToDB(connection, info, _top, _top.ClassTypes, _top.RecordsByClass(), _top.RecordMap.DeletedRecords, false);
+
+            AdbTop loaded = Load(info.caseId);
+            Assert.Equal(6, ((AdbTestStream)loaded.FindRecord(added.RecordGuid())).NPhase);
+            Assert.Equal(2, ((AdbTestStream)loaded.FindRecord(_stream.RecordGuid())).NPhase);
+            Assert.Equal("other", ((AdbTestStream)loaded.FindRecord(_other.RecordGuid())).StreamName);
+            Assert.Null(loaded.FindRecord(_deleted.RecordGuid()));
+        }
+
+        [Fact]
+        public void CaseSavedAfterADeleteGetsAnIdOfItsOwn()
+        {
+            SqlConnection connection = new SqlConnection(_connectionString);
+            SaveNewCase(connection, "A");
+            SaveNewCase(connection, "B");
+            _stream.SetScalarValue(Guids.StreamName, "C");
+            AdbDataSet.SimCaseInfo caseC = SaveNewCase(connection, "C");
+            AdbDataSet.DeleteCaseFromDB(connection, "A");
+            _stream.SetScalarValue(Guids.StreamName, "D");
+            AdbDataSet.SimCaseInfo caseD = SaveNewCase(connection, "D");
+
+            Assert.Equal("D", ((AdbTestStream)Load(caseD.caseId).FindRecord(_stream.RecordGuid())).StreamName);
+            AdbDataSet.DeleteCaseFromDB(connection, "D");
+            Assert.Equal("C", ((AdbTestStream)Load(caseC.caseId).FindRecord(_stream.RecordGuid())).StreamName);
         }
 
         [Fact]

@@ -565,7 +565,7 @@ namespace BelneLia.Adb.CsLayer
 
                 if (adbRecordsForTypeMap.Count > 0)
                 {
-                    int recordId = (int)new SqlCommand("SELECT count(*) FROM AdbRecords", connection).ExecuteScalar() - 1;
+                    int recordId = (int)new SqlCommand("SELECT COALESCE(MAX(Id), -1) FROM AdbRecords", connection).ExecuteScalar();
                     AdbInstanceDataReader adbInstanceDataReader = new AdbInstanceDataReader(adbRecordsForTypeMap, caseInfo, recordGuidToId, recordId);
                     using (SqlBulkCopy bulkCopy = new SqlBulkCopy(connection))
                     {
@@ -1025,7 +1025,7 @@ namespace BelneLia.Adb.CsLayer
         public static SimCaseInfo CreateSimCaseInfo(SqlConnection connection, String caseFilePath, AdbBaseRecord adbCase, long nextChangeNumber)
         {
             connection.Open();
-            int caseId = (int)new SqlCommand("SELECT count(*) FROM SimCase", connection).ExecuteScalar() + 1;
+            int caseId = (int)new SqlCommand("SELECT COALESCE(MAX(Id), 0) FROM SimCase", connection).ExecuteScalar() + 1;
             String caseDBGuid = (String)adbCase.GetType().GetProperty("DBGuid").GetValue(adbCase);
 
             SimCaseInfo caseInfo = new SimCaseInfo();
