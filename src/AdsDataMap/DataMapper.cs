@@ -183,9 +183,10 @@ namespace AdsDataMap
             ArgumentNonScalarData args = (ArgumentNonScalarData)data;
             for (int i = 0; i < ConverterSet.Variables.Count; i++)
             {
-                if (args.ValueAt(i) != null)
+                IArgumentData value = args.ValueAt(i);
+                if (value != null)
                 {
-                    TargetRecord.StoreData(ConverterSet.Variables[i].Target, args.ValueAt(i), null);
+                    TargetRecord.StoreData(ConverterSet.Variables[i].Target, value, null);
                 }
             }
         }
