@@ -261,7 +261,7 @@ namespace BelneLia.Adb.CsLayer
 								if (actualSize == 4)
 								{
 									UInt32 cb = BitConverter.ToUInt32(btsize, 0);
-									if ((cb + 4) <= stg.cbSize)
+									if (((long)cb + 4) <= stg.cbSize)
 									{
 										ads = new byte[cb];
 

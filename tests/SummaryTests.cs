@@ -29,7 +29,7 @@ DSET BLOCK RADFRAC B1 PROFILE STAGE @LPROFILE ( 300 <1> 310.5 <1> * <1> )
 DSET BLOCK PUMP B2 RESULTS @LRESULTS ( 350 <1> * <1> 0 0 )
 DSET BLOCK PUMP B2 EXTRA @LUNDEFINED ( 1 )
 DSET UTILITY U1 RESULTS @LUTIL ( 2 <2> )
-DSET SENSITIVITY S1 RESULTS @LSENS ( 1.5 2.5 )
+DSET SENSITIVITY S1 RESULTS @LSENS ( * <1> 2.5 )
 ";
 
         private readonly AdbTop _top = NewDatabase();
@@ -108,6 +108,18 @@ DSET BLOCK VALVE XV8 RESULTS @LVR ( 45 <2> )
             Assert.Equal(2, xv9.StageTemperatures.Length);
             Assert.Equal(318.15, xv8.Temperature.Value, 9);
             Assert.Null(xv8.StageTemperatures);
+        }
+
+        [Fact]
+        public void ProcessSummaryTellsSavedFromFailedAndReadSumReportsTheFailedBlock()
+        {
+            AdbSummaryFileReader reader = new AdbSummaryFileReader(_top, null);
+            reader.ReadSum(null, Summary);
+            Assert.All(reader.DsetMap, dsets => Assert.True(dsets.ProcessSummary()));
+
+            AdbException ex = Assert.Throws<AdbException>(() => reader.ReadSum(null, Summary.Replace("@LUTIL ( 2 <2> )", "@LUTIL ( 2 )")));
+            Assert.Contains("UTILITY", ex.Message);
+            Assert.Equal(0, _top.IsReadingOutput);
         }
 
         [Fact]

@@ -134,7 +134,7 @@ namespace BelneLia.Adb.CsLayer
                 {
                     //missing value
                     curloc++;
-                    if (_tokens[curloc].StartsWith("<") && property.Key.DataType == PropDataType.Double && property.Key.UnitRow > 0)
+                    if (_tokens[curloc].StartsWith("<") && property.Key.DataType == PropDataType.Double)
                     {
                         curloc++;
                     }

@@ -63,7 +63,7 @@ namespace BelneLia.Adb.CsLayer
                         var opt = AdbConfigOptions.AdbOptions.GetOption("dsetdbg");
                         if (opt != null)
                         {
-                            var temp = new DebugPropInfo();
+                            var temp = new DebugPropInfo() { idcount = -1 };
                             string s = opt.SubOption("propnum");
                             if (!string.IsNullOrWhiteSpace(s))
                             {
@@ -244,12 +244,14 @@ namespace BelneLia.Adb.CsLayer
                             }
                         }
                         xfr.PutDataLocal(arg);
+                        saved = true;
                     }
                 }
             }
             catch (Exception ex)
             {
                 string s = ex.Message;
+                throw new AdbException(this, "Summary file for " + this.First().Header.DispName + ": " + s);
             }
             return saved;
         }

@@ -52,13 +52,19 @@ namespace BelneLia.Adb.CsLayer
                     }
                     else if (_sr != null)
                     {
-                        string line = _sr.ReadLine();
-                        while (line != null)
+                        try
                         {
-                            yield return line;
-                            line = _sr.ReadLine();
+                            string line = _sr.ReadLine();
+                            while (line != null)
+                            {
+                                yield return line;
+                                line = _sr.ReadLine();
+                            }
                         }
-                        _sr.Close();
+                        finally
+                        {
+                            _sr.Close();
+                        }
                     }
                 }
             }
@@ -93,40 +99,46 @@ namespace BelneLia.Adb.CsLayer
 
                 SummarySet pendingSet = null;
 
-                foreach (string rawLine in lineServer.Lines)
+                try
                 {
-                    if (rawLine.StartsWith(" IDSET") || rawLine.StartsWith("IDSET"))
+                    foreach (string rawLine in lineServer.Lines)
                     {
-                        ClosePrevious(pendingSet);
-                        pendingSet = new IdSet(this, rawLine);
+                        if (rawLine.StartsWith(" IDSET") || rawLine.StartsWith("IDSET"))
+                        {
+                            ClosePrevious(pendingSet);
+                            pendingSet = new IdSet(this, rawLine);
+                        }
+                        else if (rawLine.StartsWith(" DSET") || rawLine.StartsWith("DSET"))
+                        {
+                            ClosePrevious(pendingSet);
+                            DSet newDset = new DSet(this, rawLine);
+                            pendingSet = newDset;
+                            _dSets.Add(newDset);
+                        }
+                        else if (rawLine.StartsWith(" LSET") || rawLine.StartsWith("LSET"))
+                        {
+                            ClosePrevious(pendingSet);
+                            pendingSet = new LSet(this, rawLine);
+                        }
+                        else if (pendingSet != null)
+                        {
+                            pendingSet.Append(rawLine);
+                        }
                     }
-                    else if (rawLine.StartsWith(" DSET") || rawLine.StartsWith("DSET"))
+                    if (pendingSet != null)
                     {
-                        ClosePrevious(pendingSet);
-                        DSet newDset = new DSet(this, rawLine);
-                        pendingSet = newDset;
-                        _dSets.Add(newDset);
+                        pendingSet.Finish();
                     }
-                    else if (rawLine.StartsWith(" LSET") || rawLine.StartsWith("LSET"))
-                    {
-                        ClosePrevious(pendingSet);
-                        pendingSet = new LSet(this, rawLine);
-                    }
-                    else if (pendingSet != null)
-                    {
-                        pendingSet.Append(rawLine);
-                    }
-                }
-                if (pendingSet != null)
-                {
-                    pendingSet.Finish();
-                }
 
-                foreach (SimilarDSets dsetList in DsetMap)
-                {
-                    dsetList.ProcessSummary();
+                    foreach (SimilarDSets dsetList in DsetMap)
+                    {
+                        dsetList.ProcessSummary();
+                    }
                 }
-                Top.IsReadingOutput = 0;
+                finally
+                {
+                    Top.IsReadingOutput = 0;
+                }
                 TimeSpan intervalTime = DateTime.Now - startTime;
                 grandTotal += intervalTime;
                 tcount++;
