@@ -85,6 +85,8 @@ namespace AdbCsLayer.Tests
             Assert.Equal(10, stream.ExecutePath(new object[] { Guids.TestArray, Guids.ArrayValueAt }, new object[] { "A" }));
             Assert.Equal(3, stream.ArrayFindID(Guids.TestArray, "c"));
             Assert.Equal(-1, stream.ArrayFindID(Guids.TestArray, "a"));
+            stream.SetValue(new object[] { Guids.TestArray, "c" }, 31);
+            Assert.Equal(31, stream.Value(new object[] { Guids.TestArray, "c" }));
 
             stream.ArrayRemoveAt(Guids.TestArray, "ab");
             stream.ArrayRemoveAtLocation(Guids.TestArray, 0);
@@ -149,6 +151,7 @@ namespace AdbCsLayer.Tests
             Assert.Null(stream.Execute("A289FA90-F614-480E-899A-7225ADFC53C1", null));
             stream.Execute("BD37CE8C-9366-4395-8DCC-7E640809A931", null);
             stream.Execute("C4443BDC-1196-427D-82B0-BD4B9F85249C", null);
+            Assert.Null(new AdbBase().Top);
         }
 
         [Fact]

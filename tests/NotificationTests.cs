@@ -31,7 +31,7 @@ namespace AdbCsLayer.Tests
         public void EachChangeOfAWatchedRecordIsSent()
         {
             _stream.SetScalarValue(Guids.StreamName, "old");
-            _stream.SetScalarValue(Guids.StreamName, "new");
+            _stream.SetScalarValue(Guids.StreamName, "a<b&c");
             _stream.ArrayAppend(Guids.TestArray, "a", 1);
             _stream.ExecutePath(new object[] { Guids.TestArray, Guids.ArrayInsertBefore }, new object[] { 0, "b", 2 });
             _stream.ArraySetValueAtLocation(Guids.TestArray, 1, 3);
@@ -47,7 +47,7 @@ namespace AdbCsLayer.Tests
             Assert.Equal(new[] { AdbChangeType.ValueChanged, AdbChangeType.ValueChanged, AdbChangeType.ArrayAppendValued, AdbChangeType.ArrayInsertBeforeValued,
                 AdbChangeType.ArraySetValueAt, AdbChangeType.ArraySetIdAt, AdbChangeType.ArrayRemove, AdbChangeType.RecordDeleted },
                 Changes.Select(c => c.changeType));
-            Assert.Contains("<NewValue datatype=\"string\">new</NewValue><OldValue datatype=\"string\">old</OldValue>", Changes[1].Description);
+            Assert.Contains("<NewValue datatype=\"string\">a&lt;b&amp;c</NewValue><OldValue datatype=\"string\">old</OldValue>", Changes[1].Description);
             Assert.Equal("TestArray", Changes[2].VariableName);
             Assert.Equal(1, Changes[5].currentLocation);
             Assert.Contains("<Id datatype=\"string\">b</Id>", Changes[6].Description);

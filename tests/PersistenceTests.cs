@@ -87,23 +87,23 @@ namespace AdbCsLayer.Tests
             string path = TempFile();
             IAdbTop top = new AdbManager().CreateDatabase(path);
             AdbTestStream stream = NewStream(top);
-            stream.SetScalarValue(Guids.NPhase, 5);
-            stream.ArrayAppend(Guids.TestArray, "k", 6);
+            stream.SetScalarValue(Guids.StreamName, "a<b & c");
+            stream.ArrayAppend(Guids.TestStringArray, "k&l", "x<y");
             top.Save();
             string foreignValue = Guid.NewGuid().ToString(), foreignArray = Guid.NewGuid().ToString();
-            File.WriteAllText(path, File.ReadAllText(path).Replace(Guids.NPhase.ToLower(), foreignValue).Replace(Guids.TestArray.ToLower(), foreignArray));
+            File.WriteAllText(path, File.ReadAllText(path).Replace(Guids.StreamName.ToLower(), foreignValue).Replace(Guids.TestStringArray.ToLower(), foreignArray));
 
             AdbTop reopened = (AdbTop)new AdbManager().OpenDatabase(path, false);
             Assert.Contains(new Guid(foreignValue), reopened.UnknownFieldGuids);
             Assert.Contains(new Guid(foreignArray), reopened.UnknownFieldGuids);
             string units;
-            Assert.Equal(0, reopened.FindRecord(stream.RecordGuid()).ScalarValue(Guids.NPhase, out units));
+            Assert.Null(reopened.FindRecord(stream.RecordGuid()).ScalarValue(Guids.StreamName, out units));
 
             SaveAndReopen(reopened, path);
-            File.WriteAllText(path, File.ReadAllText(path).Replace(foreignValue, Guids.NPhase.ToLower()).Replace(foreignArray, Guids.TestArray.ToLower()));
+            File.WriteAllText(path, File.ReadAllText(path).Replace(foreignValue, Guids.StreamName.ToLower()).Replace(foreignArray, Guids.TestStringArray.ToLower()));
             IAdbRecord restored = ((AdbTop)new AdbManager().OpenDatabase(path, false)).FindRecord(stream.RecordGuid());
-            Assert.Equal(5, restored.ScalarValue(Guids.NPhase, out units));
-            Assert.Equal(6, restored.ExecutePath(new object[] { Guids.TestArray, Guids.ArrayValueAt }, new object[] { "k" }));
+            Assert.Equal("a<b & c", restored.ScalarValue(Guids.StreamName, out units));
+            Assert.Equal("x<y", restored.ExecutePath(new object[] { Guids.TestStringArray, Guids.ArrayValueAt }, new object[] { "k&l" }));
         }
 
         [Fact]
@@ -119,11 +119,11 @@ namespace AdbCsLayer.Tests
         }
 
         [Fact]
-        public void MissingFileIsCreatedByOpenDatabase()
+        public void MissingFileIsCreatedByOpenDatabaseOnlyWhenAskedTo()
         {
             string path = TempFile();
-            Assert.Throws<FileNotFoundException>(() => AdbTop.OpenCreate(path, false, true));
-            IAdbTop top = new AdbManager().OpenDatabase(path, false);
+            Assert.Throws<FileNotFoundException>(() => new AdbManager().OpenDatabase(path, false));
+            IAdbTop top = new AdbManager().OpenDatabase(path, true);
             Assert.NotNull(top.TopRecord());
         }
     }

@@ -97,7 +97,7 @@ namespace BelneLia.Adb.CsLayer
         public AdbBaseRecord()
         {
             Dirty = false;
-            if (ShouldBeInRecordMap)
+            if (ShouldBeInRecordMap && _top != null)
             {
                 SetNewChange();
             }

@@ -189,9 +189,13 @@ namespace BelneLia.Adb.CsLayer
 		      ValueType o_retVal = _valueList[index];
           if (o_retVal != null)
           {
-            subId = (IAdbBaseObject)o_retVal;
+            subId = o_retVal as IAdbBaseObject;
             if (subId != null) { 
               retVal = subId.Value(id, currentIndex + 1);
+            }
+            else
+            {
+              retVal = o_retVal;
             }
           }
         }
@@ -209,10 +213,14 @@ namespace BelneLia.Adb.CsLayer
         var o_retVal = _valueList[index];
         if (o_retVal != null)
         {
-          subId = (IAdbBaseObject)o_retVal;
+          subId = o_retVal as IAdbBaseObject;
           if (subId != null)
           {
             subId.SetValue(id, currentIndex + 1, newValue);
+          }
+          else
+          {
+            SetValueAtLocation(index, newValue);
           }
         }
       }
@@ -416,7 +424,7 @@ namespace BelneLia.Adb.CsLayer
         this.Dirty = true;
         this._parent.SetNewChange();
         Append(index, value);
-        retVal = i;
+        retVal = _valueList.Count - 1;
       }
       return retVal;
 		}
@@ -778,6 +786,8 @@ namespace BelneLia.Adb.CsLayer
       {
         _isOutput.Clear();
       }
+      _parent.SetNewChange();
+      this.Dirty = true;
     }
 
     public override IArgumentData GetArgs(XElement elemData, string datatype)
@@ -925,7 +935,7 @@ namespace BelneLia.Adb.CsLayer
           }
         }
         node.Next = path.Next;
-        this.StoreOneValue(ids[0], newHead, pathData, ref stored, ref counter, formattedData);
+        retVal = this.StoreOneValue(ids[0], newHead, pathData, ref stored, ref counter, formattedData);
   		}
   		else {
         int formatCount = 0;
@@ -1124,7 +1134,7 @@ namespace BelneLia.Adb.CsLayer
           int lastIndex = temp.LastIndexOf('\n');
           if (lastIndex >= 0)
           {
-            carriageIndex = formattedData.Length - lastIndex;
+            carriageIndex = formattedData.Length - lastIndex - 1;
           }
           else
           {

@@ -1,4 +1,5 @@
 using System;
+using System.Security;
 using System.Text;
 using System.Xml;
 
@@ -38,7 +39,7 @@ namespace BelneLia.Adb.CsLayer
             {
                 v = isRead ? guidCache.GetGuidForIndex(Int32.Parse(v)).ToString() : guidCache.GetIndexForGuid(new Guid(v)).ToString();
             }
-            sb.Append(v);
+            sb.Append(SecurityElement.Escape(v));
             sb.Append("</Value>");
 
             return sb.ToString();
@@ -101,7 +102,7 @@ namespace BelneLia.Adb.CsLayer
                                 {
                                     str = isRead ? guidCache.GetGuidForIndex(Int32.Parse(str)).ToString() : guidCache.GetIndexForGuid(new Guid(str)).ToString();
                                 }
-                                sb.Append(str);
+                                sb.Append(SecurityElement.Escape(str));
                                 sb.Append("</Key>");
                                 reader.Read();
                             }
@@ -121,7 +122,7 @@ namespace BelneLia.Adb.CsLayer
                                 {
                                     v = isRead ? guidCache.GetGuidForIndex(Int32.Parse(v)).ToString() : guidCache.GetIndexForGuid(new Guid(v)).ToString();
                                 }
-                                sb.Append(v);
+                                sb.Append(SecurityElement.Escape(v));
                                 sb.Append("</Val>");
                                 reader.Read();
                             }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Globalization;
 using System.ComponentModel;
+using System.Security;
 using BelneLia.Adb.Interfaces;
 
 namespace BelneLia.Adb.CsLayer
@@ -91,7 +92,7 @@ namespace BelneLia.Adb.CsLayer
                             break;
                         case AdbChangeType.ArrayRemove:
                             _description = String.Format(CultureInfo.InvariantCulture,
-                                "<SingleChange record=\"{0}\"><Variable name=\"{1}\" guid=\"{2}\" /><Change><ArrayRemove><Location>{3}</Location><Id>{4}</Id></ArrayRemove></Change></SingleChange>",
+                                "<SingleChange record=\"{0}\"><Variable name=\"{1}\" guid=\"{2}\" /><Change><ArrayRemove><Location>{3}</Location>{4}</ArrayRemove></Change></SingleChange>",
                                 record.RecordGuid(), attr.F.Name, VariableGuid.ToString(), currentLocation, FormatID(id));
                             break;
                         case AdbChangeType.ArraySetIdAt:
@@ -126,7 +127,7 @@ namespace BelneLia.Adb.CsLayer
                 }
                 else if (id is string)
                 {
-                    return String.Format("<Id datatype=\"string\">{0}</Id>", id);
+                    return String.Format("<Id datatype=\"string\">{0}</Id>", SecurityElement.Escape((string)id));
                 }
                 else if (id is int)
                 {
@@ -153,7 +154,7 @@ namespace BelneLia.Adb.CsLayer
             }
             else if (value is string)
             {
-                return String.Format("<Value datatype=\"string\">{0}</Value>", value);
+                return String.Format("<Value datatype=\"string\">{0}</Value>", SecurityElement.Escape((string)value));
             }
             else if (value is int)
             {
@@ -179,7 +180,7 @@ namespace BelneLia.Adb.CsLayer
             }
             else if (value is string)
             {
-                return String.Format("<NewValue datatype=\"string\">{0}</NewValue>", value);
+                return String.Format("<NewValue datatype=\"string\">{0}</NewValue>", SecurityElement.Escape((string)value));
             }
             else if (value is int)
             {
@@ -205,7 +206,7 @@ namespace BelneLia.Adb.CsLayer
             }
             else if (value is string)
             {
-                return String.Format("<OldValue datatype=\"string\">{0}</OldValue>", value);
+                return String.Format("<OldValue datatype=\"string\">{0}</OldValue>", SecurityElement.Escape((string)value));
             }
             else if (value is int)
             {

@@ -53,7 +53,7 @@ namespace BelneLia.Adb.CsLayer
                 {
                     result = AdbTop.OpenCreate(connectionString, false, !createIfNecessary);
                 }
-                catch
+                catch when (createIfNecessary)
                 {
                     result = CreateDatabase(connectionString);
                 }

@@ -40,6 +40,7 @@ namespace BelneLia.Adb.CsLayer
                         var key = new KeyValuePair<Guid, int>(change.VariableGuid, change.currentLocation);
                         if (ArrayValueChanges.ContainsKey(key))
                         {
+                            Pending.Remove(ArrayValueChanges[key]);
                             ArrayValueChanges.Remove(key);
                         }
                         ArrayValueChanges.Add(key, change);

@@ -164,7 +164,7 @@ namespace BelneLia.Adb.CsLayer
           else if (reader.NodeType == XmlNodeType.Element)
           {
             string sval = reader.ReadInnerXml();
-            SetValueFromPersistence(sval, null);
+            SetValueFromPersistence(sval, guidCache, CultureInfo.InvariantCulture);
           }
         }
       }
