@@ -1,6 +1,8 @@
 using System;
 using System.Data.SqlClient;
+using System.Linq;
 using BelneLia.Adb.CsLayer;
+using BelneLia.Adb.DataModel;
 using BelneLia.Adb.Interfaces;
 using Xunit;
 using static AdbCsLayer.Tests.TestSupport;
@@ -87,6 +89,16 @@ namespace AdbCsLayer.Tests
         }
 
         [Fact]
+        public void SaveWithOnlyADeleteRemovesTheRecord()
+        {
+            SqlConnection connection = new SqlConnection(_connectionString);
+            AdbDataSet.SimCaseInfo info = SaveNewCase(connection);
+            _deleted.Execute(Guids.DeleteRecord, null);
+            AdbDataSet.SaveAdbDataToDB(connection, info, _top, _top.ClassTypes, _top.RecordsByClass(), _top.RecordMap.DeletedRecords, false);
+            Assert.Null(Load(info.caseId).FindRecord(_deleted.RecordGuid()));
+        }
+
+        [Fact]
         public void RecordAddedAfterADeleteGetsAnIdOfItsOwn()
         {
             SqlConnection connection = new SqlConnection(_connectionString);
@@ -103,6 +115,20 @@ namespace AdbCsLayer.Tests
             Assert.Equal(2, ((AdbTestStream)loaded.FindRecord(_stream.RecordGuid())).NPhase);
             Assert.Equal("other", ((AdbTestStream)loaded.FindRecord(_other.RecordGuid())).StreamName);
             Assert.Null(loaded.FindRecord(_deleted.RecordGuid()));
+        }
+
+        [Fact]
+        public void LoadedCaseSavesItsChangesIntoItsOwnRecords()
+        {
+            SqlConnection connection = new SqlConnection(_connectionString);
+            AdbDataSet.SimCaseInfo info = SaveNewCase(connection);
+            AdbTop loaded = Load(info.caseId);
+            loaded.FindRecord(_stream.RecordGuid()).SetScalarValue(Guids.StreamName, "again");
+            AdbDataSet.SaveAdbDataToDB(connection, info, loaded, loaded.ClassTypes, loaded.RecordsByClass(), loaded.RecordMap.DeletedRecords, false);
+
+            AdbTestStream stream = (AdbTestStream)Load(info.caseId).FindRecord(_stream.RecordGuid());
+            Assert.Equal("again", stream.StreamName);
+            Assert.Equal(2, stream.NPhase);
         }
 
         [Fact]
@@ -132,6 +158,8 @@ namespace AdbCsLayer.Tests
             Assert.Equal(info.caseId, loadedInfo.caseId);
             Assert.Equal(info.caseGuid, loadedInfo.caseGuid);
             Assert.Equal(info.caseDBGuid, loadedInfo.caseDBGuid);
+            Assert.Equal(_top.RecordsByClass().Values.SelectMany(r => r).OfType<AdbCase>().Single().DBGuid, loadedInfo.caseDBGuid.ToString());
+            Assert.Equal(_top.NextChangeNumber, loadedInfo.nextChangeNumber);
             Assert.Equal(info.caseId, AdbDataSet.GetSimCaseId(CasePath, connection));
 
             AdbDataSet.SaveVersion("2.1.3.4", connection);
@@ -144,6 +172,8 @@ namespace AdbCsLayer.Tests
 
             AdbDataSet.DeleteDataBaseTables(_connectionString);
             Assert.Throws<SqlException>(() => AdbDataSet.ListSimCases(_connectionString));
+            _stream.SetScalarValue(Guids.StreamName, "lost");
+            Assert.Throws<SqlException>(() => AdbDataSet.SaveAdbDataToDB(connection, info, _top, _top.ClassTypes, _top.RecordsByClass(), _top.RecordMap.DeletedRecords, false));
         }
     }
 }

@@ -460,7 +460,7 @@ namespace BelneLia.Adb.CsLayer
             builder.Append("SELECT ID FROM SimCase WHERE CaseFilePath = @CaseFilePath");
             SqlCommand command = new SqlCommand(builder.ToString(), connection);
             command.Parameters.AddWithValue("@CaseFilePath", caseFilePath ?? String.Empty);
-            int caseId = (int)command.ExecuteScalar();
+            int caseId = (int?)command.ExecuteScalar() ?? -1;
             connection.Close();
             return caseId;
         }
@@ -508,7 +508,7 @@ namespace BelneLia.Adb.CsLayer
             numArrayElementsSaved = 0;
             HashSet<Guid> deletedRecordGuids = new HashSet<Guid>();
 
-            if (isNewSimCase || isDataFromDB)
+            if (isNewSimCase)
             {
                 recordGuidToId = new Dictionary<Guid, int>();
             }
@@ -559,11 +559,11 @@ namespace BelneLia.Adb.CsLayer
                         }
                     }
                     adbRecordsForTypeMap = newAdbRecordsForTypeMap;
-                    CreateTemporaryTables(connection, deletedRecordGuids.Count > 0);
+                    CreateTemporaryTables(connection, true);
                 }
 
 
-                if (adbRecordsForTypeMap.Count > 0)
+                if (adbRecordsForTypeMap.Count > 0 || deletedRecordGuids.Count > 0)
                 {
                     int recordId = (int)new SqlCommand("SELECT COALESCE(MAX(Id), -1) FROM AdbRecords", connection).ExecuteScalar();
                     AdbInstanceDataReader adbInstanceDataReader = new AdbInstanceDataReader(adbRecordsForTypeMap, caseInfo, recordGuidToId, recordId);
@@ -616,6 +616,7 @@ namespace BelneLia.Adb.CsLayer
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
@@ -975,6 +976,8 @@ namespace BelneLia.Adb.CsLayer
 
             adbTop.Fixups.DoFixups(true);
 
+            recordGuidToId = recordIdToGuid.ToDictionary(p => new Guid(p.Value), p => p.Key);
+            recordGuidToLastChangeNumber = recordGuidToRecord.Values.ToDictionary(r => r.MyGuid, r => r.LastChangeNumber);
             isDataFromDB = true;
         }
 
@@ -1032,7 +1035,8 @@ namespace BelneLia.Adb.CsLayer
             caseInfo.caseFilePath = caseFilePath;
             caseInfo.caseId = caseId;
             caseInfo.caseGuid = adbCase.MyGuid;
-            caseInfo.caseDBGuid = Guid.NewGuid();
+            caseInfo.caseDBGuid = new Guid(caseDBGuid ?? GetCaseDBGuid(adbCase));
+            caseInfo.nextChangeNumber = nextChangeNumber;
 
             StringBuilder builder = new StringBuilder();
             builder.Append("INSERT INTO SimCase (Id, CaseFilePath, CaseGuid, CaseDBGuid, NextChangeNumber) ");
