@@ -133,6 +133,7 @@ namespace BelneLia.Adb.CsLayer
 			}
 			catch(Exception)
 			{
+				throw;
 			}
 			return status;
 		}
@@ -164,6 +165,7 @@ namespace BelneLia.Adb.CsLayer
 			}
 			catch(Exception)
 			{
+				throw;
 			}
 		}
 		void GetFileMutex()
@@ -175,7 +177,12 @@ namespace BelneLia.Adb.CsLayer
 				if (!Mutex.TryOpenExisting(mutexName, out fileMutex))
 				{
 					if (ShouldWriteSyncStuff) DebugLog.WriteDebug("    Creating Mutex: " + mutexName);
-					fileMutex = new Mutex(true, mutexName);
+					bool createdNew;
+					fileMutex = new Mutex(true, mutexName, out createdNew);
+					if (!createdNew)
+					{
+						fileMutex.WaitOne();
+					}
 				}
 				else
 				{
@@ -224,8 +231,12 @@ namespace BelneLia.Adb.CsLayer
 			catch(Exception e)
 			{
 				if (ShouldWriteSyncStuff) DebugLog.WriteDebug("Exception: " + e.Message);
+				throw;
 			}
-			ReleaseFileMutex();
+			finally
+			{
+				ReleaseFileMutex();
+			}
 		}
 		// AdbSynchronize.SyncIn() reads all changes in the share file, for other processes, that are newer than what it previously saw
 		[AdbMethodIdent("EFB6E63E-D29B-4495-B056-BAA7DF249A1A")]
@@ -256,14 +267,26 @@ namespace BelneLia.Adb.CsLayer
 			catch(Exception e)
 			{
 				if (ShouldWriteSyncStuff) DebugLog.WriteDebug("Exception: " + e.Message);
+				throw;
 			}
-			ReleaseFileMutex();
+			finally
+			{
+				ReleaseFileMutex();
+			}
 		}
 		[AdbMethodIdent("288A4ABC-20D2-4A18-8D99-486ACE375643")]
 		public void ShutDown()
 		{
-			myStatus = new SyncStatus();						// clear out, tell the other guy there was overflow
-			PutSyncState(myStatus);
+			GetFileMutex();
+			try
+			{
+				myStatus = new SyncStatus();						// clear out, tell the other guy there was overflow
+				PutSyncState(myStatus);
+			}
+			finally
+			{
+				ReleaseFileMutex();
+			}
 		}
 		//
 		//	Purge crosses any index file, to remove records that are known but not validly represented on disk.  
