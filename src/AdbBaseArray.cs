@@ -693,7 +693,7 @@ namespace BelneLia.Adb.CsLayer
 			return retObject;
 		}
 
-    public override bool DeleteAllOutput(int mask = 3)
+    public override bool DeleteAllOutput(int mask = (int)TraverseMask.TR_EVERYTHING)
     {
       bool retVal = true;
       if (this.ExemptFromThisPurge)

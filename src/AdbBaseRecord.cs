@@ -309,7 +309,7 @@ namespace BelneLia.Adb.CsLayer
                 if (attributes.Length == 1)
                 {
                     AdbMethodIdent methodIdent = (AdbMethodIdent)attributes[0];
-                    Guid id = ((AdbBaseIdent)attributes[0]).Id;
+                    Guid id = methodIdent.Id;
                     if (ret.methods.ContainsKey(id))
                     {
                         throw new AdbException(thisType, "Key " + id.ToString() + " is used more than once");
@@ -868,8 +868,7 @@ namespace BelneLia.Adb.CsLayer
                                 }
                                 else
                                 {
-                                    string sguid = guidCache.GetGuidForIndex(Int32.Parse(reader["guid"])).ToString();
-                                    Top.UnknownFieldGuids.Add(new Guid(sguid));
+                                    Top.UnknownFieldGuids.Add(gid);
                                     string unknownvalue = AdbUnknownUtility.ParseScalarVariable(reader, guidCache, true);
                                     UnknownScalarFields.Add(unknownvalue);
                                 }
@@ -919,8 +918,7 @@ namespace BelneLia.Adb.CsLayer
                                 }
                                 else
                                 {
-                                    string sguid = guidCache.GetGuidForIndex(Int32.Parse(reader["guid"])).ToString();
-                                    Top.UnknownFieldGuids.Add(new Guid(sguid));
+                                    Top.UnknownFieldGuids.Add(gid);
                                     string unknownvalue = AdbUnknownUtility.ParseArrayVariable(reader, guidCache, true);
                                     UnknownArrayFields.Add(unknownvalue);
                                 }
@@ -1290,7 +1288,7 @@ namespace BelneLia.Adb.CsLayer
             Top.RecordMap.Remove(this.MyGuid, changeNumber);
         }
 
-        public virtual bool DeleteAllOutput(int mask = 3)
+        public virtual bool DeleteAllOutput(int mask = (int)TraverseMask.TR_EVERYTHING)
         {
             bool ret = false;
 

@@ -320,7 +320,7 @@ namespace BelneLia.Adb.CsLayer
         /// <summary>
         /// Delete Output from every cells
         /// </summary>
-        bool DeleteAllOutput(int mask = 3);
+        bool DeleteAllOutput(int mask = (int)TraverseMask.TR_EVERYTHING);
         
 
     }

@@ -176,7 +176,7 @@ namespace BelneLia.Adb.CsLayer
         {
         }
 
-        public bool DeleteAllOutput(int mask = 3)
+        public bool DeleteAllOutput(int mask = (int)TraverseMask.TR_EVERYTHING)
         {
             return false;
         }

@@ -8,17 +8,6 @@ using AdsDataMap;
 
 namespace BelneLia.Adb.CsLayer
 {
-    using Adb.Interfaces;
-
-
-    using System;
-    using System.IO;
-    using System.Linq;
-    using System.Text;
-    using System.Xml;
-    using System.Globalization;
-    using AdsDataMap;
-
     public class AdbValueDescriptor : IAdbBaseObject, IAdbRecord, IAdsDataStorer
     {
       protected AdbBaseRecord _record;
@@ -198,7 +187,7 @@ namespace BelneLia.Adb.CsLayer
         return ret;
       }
 
-      public bool DeleteAllOutput(int mask = 0x03)
+      public bool DeleteAllOutput(int mask = (int)TraverseMask.TR_EVERYTHING)
       {
         bool ret = false;
         if (ArrayObject != null)

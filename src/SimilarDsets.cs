@@ -229,7 +229,7 @@ namespace BelneLia.Adb.CsLayer
                                         }
                                         else
                                         {
-                                            var m = ((ArgumentNonScalarData)arg).ValueAt(propnode.Value.ArgumentIndex) as ArgumentMatrixData;
+                                            var m = arg.ValueAt(propnode.Value.ArgumentIndex) as ArgumentMatrixData;
                                             if (m != null)
                                             {
                                                 m.SetValue(idval, id);
