@@ -711,6 +711,8 @@ namespace BelneLia.Adb.CsLayer
                         recordIdToGuid[id] = recordGuidStr;
                         if (classGuidStr.Equals(AdbTopRecordGuid.ToString()))
                         {
+                            adbTop.RecordMap.Remove(adbTop._topRecord.MyGuid);
+                            adbTop._topRecord.ClassInfo.classRecordMap.Remove(adbTop._topRecord.MyGuid);
                             adbTop._topRecord = baseRecord;
                         }
                         numRecordsLoaded++;

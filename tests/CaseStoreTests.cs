@@ -129,6 +129,7 @@ namespace AdbCsLayer.Tests
             AdbTestStream stream = (AdbTestStream)Load(info.caseId).FindRecord(_stream.RecordGuid());
             Assert.Equal("again", stream.StreamName);
             Assert.Equal(2, stream.NPhase);
+            Assert.Equal(_top.TopRecord().RecordGuid(), Load(info.caseId).TopRecord().RecordGuid());
         }
 
         [Fact]
