@@ -126,10 +126,11 @@ namespace AdbCsLayer.Tests
             loaded.FindRecord(_stream.RecordGuid()).SetScalarValue(Guids.StreamName, "again");
             AdbDataSet.SaveAdbDataToDB(connection, info, loaded, loaded.ClassTypes, loaded.RecordsByClass(), loaded.RecordMap.DeletedRecords, false);
 
-            AdbTestStream stream = (AdbTestStream)Load(info.caseId).FindRecord(_stream.RecordGuid());
+            AdbTop reloaded = Load(info.caseId);
+            AdbTestStream stream = (AdbTestStream)reloaded.FindRecord(_stream.RecordGuid());
             Assert.Equal("again", stream.StreamName);
             Assert.Equal(2, stream.NPhase);
-            Assert.Equal(_top.TopRecord().RecordGuid(), Load(info.caseId).TopRecord().RecordGuid());
+            Assert.Equal(_top.TopRecord().RecordGuid(), reloaded.TopRecord().RecordGuid());
         }
 
         [Fact]
